@@ -1,0 +1,6 @@
+namespace GALREVAN.FileManagementService.Business
+{
+    public partial class NodeRepository : INodeRepository, IFolderRepository
+    {
+    }
+}
