@@ -20,7 +20,7 @@ public static class FileExtensions
         input.Name = file.FileName;
         input.FileMetadataObject = new FileMetadata()
         {
-            FileName = Utils.RemoveSpecialCharacters(Utils.RemoveVietnameseSign(file.FileName)).Replace(" ", ""),
+            FileName = Framework.Common.Utils.RemoveSpecialCharacters(Framework.Common.Utils.RemoveVietnameseSign(file.FileName)).Replace(" ", ""),
             FileType = file.ContentType,
             FileSize = file.Length,
             Type = FileUtils.GetFileType(file.FileName).ToString()

@@ -1,10 +1,8 @@
 using Dapper;
-using EFCore.BulkExtensions;
 using LinqKit;
 using Microsoft.EntityFrameworkCore;
 using GALREVAN.FileManagementService.DB;
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.Framework.Business.Helpers;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.DB.Extensions;

@@ -1,5 +1,4 @@
 using Microsoft.Extensions.Configuration;
-using GALREVAN.FileManagementService.Model.Models;
 using GALREVAN.Framework.Configuration;
 using GALREVAN.Framework.DB;
 

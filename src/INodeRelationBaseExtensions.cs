@@ -83,7 +83,7 @@ namespace GALREVAN.FileManagementService.Business
             // This runs whenever ObjectId is set, even when no type matched above.
             if (fileInfo.ObjectId.HasValue)
             {
-                fileInfo.RelatedObjectIdList.Add(fileInfo.RelatedBaseCategory.ToString());
+                fileInfo.RelatedObjectIdList.Add(fileInfo.ObjectId.ToString());
             }
 
             //Fill relation info based on RelatedObjectId: RelatedFondId, RelatedArchiveTypeId, RelatedRecordCollectionId, RelatedRecordId

@@ -3,8 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.EntityFrameworkCore;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.DB.SeedWork;
-using GALREVAN.FileManagementService.Common.Extensions;
-using GALREVAN.FileManagementService.Common.Models;
 using GALREVAN.FileManagementService.DB;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Entities.Enums;
@@ -17,8 +15,6 @@ using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Entities;
 using LinqKit;
-using GALREVAN.FileManagementService.Common.Constants;
-using FMSRequestModels = GALREVAN.FileManagementService.Common.Models.RequestModels;
 
 namespace GALREVAN.FileManagementService.Business
 {

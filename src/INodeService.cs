@@ -4,7 +4,6 @@ using GALREVAN.Framework.Entities;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Entities.Enums;
 using GALREVAN.FileManagementService.Models;
-using GALREVAN.FileManagementService.Models.NodeBases;
 
 namespace GALREVAN.FileManagementService.Business
 {

@@ -6,8 +6,6 @@ using GALREVAN.FileManagementService.DB;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Entities.Enums;
 using GALREVAN.FileManagementService.Models;
-using GALREVAN.FileManagementService.Models.QueryModels;
-using GALREVAN.Framework.Business.Extensions;
 using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Common.Extensions;

@@ -4,7 +4,6 @@ using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Entities;
 using GALREVAN.Framework.Entities.Utils;
-using GALREVAN.FileManagementService.Business.Documents;
 using GALREVAN.FileManagementService.Business.Permissions;
 using GALREVAN.FileManagementService.Common;
 using GALREVAN.FileManagementService.DB;
@@ -116,7 +115,7 @@ namespace GALREVAN.FileManagementService.Business
             else if (fileEntity is not null)
             {
                 // A file row without a node entry is still returned, built from the file alone.
-                return await ConvertFileToNodeBase(applicationId, fileEntity, actor);
+                return await ConvertFileToNodeBase(applicationId, fileEntity, actor, false, false);
             }
             return null;
         }

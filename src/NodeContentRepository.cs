@@ -15,7 +15,7 @@ namespace GALREVAN.FileManagementService.Business
 {
     public class NodeContentRepository : FileMngBaseRepository<NodeContentEntity>, INodeContentRepository
     {
-        private string TableName { get => _dbContext.Model.FindEntityType(typeof(NodeContentEntity)).GetTableName(); }
+        private string TableName { get => qc.Model.FindEntityType(typeof(NodeContentEntity)).GetTableName(); }
 
         public NodeContentRepository(
             FileMngDataContext dbContext,

@@ -9,7 +9,6 @@ using GALREVAN.Framework.Entities;
 using GALREVAN.Framework.Entities.Enums;
 using GALREVAN.Metadata.Common.Validators;
 using GALREVAN.FileService.StorageProviders.Business;
-using EFCore.BulkExtensions;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.Metrics;
@@ -18,10 +17,9 @@ using System.Net.Http;
 using System.Reflection.Metadata.Ecma335;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using GALREVAN.FileManagementService.Entities.Repository;
 using GALREVAN.FileManagementService.Business.Permissions;
+using GALREVAN.FileManagementService.Business.Utils;
 using Microsoft.IdentityModel.Tokens;
-using static GALREVAN.Framework.Constants.Constants;
 
 namespace GALREVAN.FileManagementService.Business;
 
@@ -146,7 +144,7 @@ public class NodeMngBaseService
             return ancestors;
 
         var _permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
-        return ancestors.Where(x => _permissionValidator.AllowToView(x, actor)).ToList();
+        return ancestors.Where(x => _permissionValidator.AllowToView(x, actor, null)).ToList();
     }
     protected virtual async Task<List<NodeEntity>> GetUserNodeDescendantsAsync(Guid applicationId, Guid? nodeId, RequestUser actor)
     {
@@ -535,7 +533,7 @@ public class NodeMngBaseService
         // In a fresh application the type root is not stored yet, so the parent lookup can return
         // null and the type node keeps its default ACL.
         await HandleFillAclWithAncestor(applicationId, typeNodeRoot);
-        await _nodeRepository.UpdatePatchInfoAsync(applicationId, defaultNodes, autoTrack: true, autoCreateMetadata: true, applyViewMetadata: true, createDefaultView: true, UserConstants.AdministratorId);
+        await _nodeRepository.UpdatePatchInfoAsync(applicationId, defaultNodes, loopUpdateChildrenAcl: true, loopUpdateCompletePath: true, loopUpdateChildrenRelatedRoleCodes: true, refreshCache: true, UserConstants.AdministratorId);
 
         return typeNodeId;
     }
@@ -592,7 +590,7 @@ public class NodeMngBaseService
         // The write is skipped when both nodes already exist, so repeated calls cost two lookups
         // and no update.
         if (defaultNodes != null && defaultNodes.Any())
-            await _nodeRepository.UpdatePatchInfoAsync(applicationId, defaultNodes, autoTrack: true, autoCreateMetadata: true, applyViewMetadata: true, createDefaultView: true, UserConstants.AdministratorId);
+            await _nodeRepository.UpdatePatchInfoAsync(applicationId, defaultNodes, loopUpdateChildrenAcl: true, loopUpdateCompletePath: true, loopUpdateChildrenRelatedRoleCodes: true, refreshCache: true, UserConstants.AdministratorId);
 
         return userNodeId;
     }
@@ -606,7 +604,7 @@ public class NodeMngBaseService
     }
     protected virtual async Task FillNodeInfo(Guid applicationId, NodeEntity node, RequestUser actor)
     {
-        node.FillRelationInfo();
+        NodeBaseExtensions.FillRelationInfo(node);
         node.ApplicationId = applicationId;
         // An empty id is replaced before the ACL is built, because HandleFillAclWithAncestor uses
         // node.Id as the ACL object id.

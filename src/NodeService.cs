@@ -1,4 +1,5 @@
 using GALREVAN.FileManagementService.Business.Permissions;
+using GALREVAN.FileManagementService.Business.Utils;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +11,6 @@ using GALREVAN.Framework.Entities;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Entities.Enums;
 using GALREVAN.FileManagementService.Models;
-using GALREVAN.FileManagementService.Models.NodeBases;
 
 namespace GALREVAN.FileManagementService.Business
 {
@@ -223,8 +223,8 @@ namespace GALREVAN.FileManagementService.Business
 
             // Ancestors and descendants are never computed for the Root node, even when requested.
             return await ConvertToNodeResponseModel(applicationId, entity, actor,
-                isComputeAncestors: getAncestors && entity.NodeTypeObj != NodeTypeEnum.Root,
-                isComputeDescendants: getDescendants && entity.NodeTypeObj != NodeTypeEnum.Root, addCreatedInfo: false, getFileDetail);
+                getAncestor: getAncestors && entity.NodeTypeObj != NodeTypeEnum.Root,
+                getDescendants: getDescendants && entity.NodeTypeObj != NodeTypeEnum.Root, checkChildren: false, getFileDetail);
         }
 
         public virtual Task<NodeFullResponseModel> FindAsync(Guid applicationId, string type, Guid nodeId, RequestUser actor)
@@ -675,7 +675,7 @@ namespace GALREVAN.FileManagementService.Business
         /// </summary>
         public async Task UpdateNodeACL(Guid applicationId, NodeEntity node, Guid actorId)
         {
-            var ancestors = await _nodeRepository.GetAncestors(applicationId, node.ParentId, ignoreCache: true);
+            var ancestors = await _nodeRepository.GetAncestors(applicationId, node.ParentId, isLoop: true);
             node.FillACLWithAncestor(ancestors);
 
             var updateEntity = new NodeEntity
@@ -686,14 +686,14 @@ namespace GALREVAN.FileManagementService.Business
             };
 
             // Modify info and read-by are left untouched, so an ACL refresh does not look like a
-            // user edit. includeChildren applies the update to the descendants as well.
+            // user edit. loopUpdateChildrenAcl applies the update to the descendants as well.
             await _nodeRepository.UpdatePatchInfoAsync(
                     applicationId,
                     new[] { updateEntity },
-                    changeStatus: true,
-                    changeModifyInfo: false,
-                    changeReadBy: false,
-                    includeChildren: true,
+                    loopUpdateChildrenAcl: true,
+                    loopUpdateCompletePath: false,
+                    loopUpdateChildrenRelatedRoleCodes: false,
+                    refreshCache: true,
                     actorId: actorId);
         }
 

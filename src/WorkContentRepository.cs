@@ -7,7 +7,6 @@ using GALREVAN.Framework.Cache;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.DB.Extensions;
-using GALREVAN.Framework.Models;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -259,7 +258,7 @@ namespace GALREVAN.FileManagementService.Business
             foreach (var workContent in workContents)
             {
                 // An empty FkNodeId throws partway through the loop. Items already attached to
-                // dbContext in this call are then never saved here, because SaveChangesAsync is
+                // qc in this call are then never saved here, because SaveChangesAsync is
                 // not reached.
                 if (workContent.FkNodeId == Guid.Empty)
                 {
@@ -279,7 +278,7 @@ namespace GALREVAN.FileManagementService.Business
                     // This lookup does not filter by ApplicationId or IsDeleted. A soft-deleted
                     // row with this id is updated in place, and it takes the IsDeleted value sent
                     // by the caller.
-                    exist = await dbContext.WorkContentEntities.AsNoTracking().Where(x => x.Id == workContent.Id).FirstOrDefaultAsync();
+                    exist = await qc.WorkContentEntities.AsNoTracking().Where(x => x.Id == workContent.Id).FirstOrDefaultAsync();
                 }
 
                 workContent.ApplicationId = applicationId;
@@ -356,7 +355,7 @@ namespace GALREVAN.FileManagementService.Business
                     // Audit times use local server time (DateTime.Now), not UTC. Date filters in
                     // BuildQueryExpression compare against these stored values.
                     exist.LastModifiedOnDate = DateTime.Now;
-                    dbContext.WorkContentEntities.Update(exist);
+                    qc.WorkContentEntities.Update(exist);
                     updated.Add(exist);
                 }
                 else
@@ -388,7 +387,7 @@ namespace GALREVAN.FileManagementService.Business
                     }
                     exist.LastModifiedOnDate = DateTime.Now;
 
-                    dbContext.WorkContentEntities.Add(exist);
+                    qc.WorkContentEntities.Add(exist);
                     updated.Add(exist);
                 }
             }
@@ -396,7 +395,7 @@ namespace GALREVAN.FileManagementService.Business
             // All adds and updates in the batch are written in one SaveChangesAsync call. Cache
             // entries are removed only after that call succeeds, so a failed save leaves the cache
             // untouched.
-            await dbContext.SaveChangesAsync();
+            await qc.SaveChangesAsync();
             foreach (var wc in updated)
             {
                 await InvalidCache(applicationId, wc.Id);
@@ -513,7 +512,7 @@ namespace GALREVAN.FileManagementService.Business
         /// The table name is read from the EF Core model, so the raw SQL follows the entity
         /// mapping.
         /// </summary>
-        private string WorkContentEntityTableName => dbContext.Model.FindEntityType(typeof(WorkContentEntity)).GetTableName();
+        private string WorkContentEntityTableName => qc.Model.FindEntityType(typeof(WorkContentEntity)).GetTableName();
         private async Task<WorkContentEntity> FindWithoutCacheAsync(Guid applicationId, Guid workContentId)
         {
             var strSelect = $@"SELECT {BuildSelectAllColumns()} FROM {WorkContentEntityTableName} ";

@@ -6,6 +6,7 @@ using GALREVAN.FileManagementService.StorageProviders.Business;
 using System;
 using System.IO;
 using System.Threading.Tasks;
+using GALREVAN.FileManagementService.Business.StorageProviders;
 using GALREVAN.FileManagementService.Business.Validation;
 using GALREVAN.FileManagementService.Business.Security;
 
@@ -29,7 +30,7 @@ public class FileUploadService : IFileUploadService
     public virtual async Task<FileEntity> UploadAsync(Guid applicationId, FileEntity fileInfo, IFormFile fileContent,
         RequestUser actor)
     {
-        var storageProvider = await _storageProviderResolver.GetStorageProvider(applicationId.ToString());
+        var storageProvider = _storageProviderResolver.GetStorageProvider(applicationId.ToString());
 
         // The stream is disposed when this method returns, so the provider must finish with it
         // inside StoreContentAsync.

@@ -1,8 +1,4 @@
-using GALREVAN.Framework.Business.SortFilters;
-using GALREVAN.FileManagementService.Common.Constants;
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.Framework.Models.Cache;
-using GALREVAN.FileManagementService.Models.Node;
 
 namespace GALREVAN.FileManagementService.Business.ModelFactory
 {

@@ -1,12 +1,6 @@
-using GALREVAN.Framework.Business.SortFilters;
-using GALREVAN.Identity.Common.Constants;
-using GALREVAN.FileManagementService.Common.Constants;
-using GALREVAN.FileManagementService.Common.Enums.Node;
 using GALREVAN.FileManagementService.DB;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
-using GALREVAN.Framework.Models.Cache;
-using GALREVAN.FileManagementService.Models.Node;
 using GALREVAN.FileManagementService.Business.Permissions;
 
 namespace GALREVAN.FileManagementService.Business.ModelFactory

@@ -1,6 +1,5 @@
 using GALREVAN.Framework.Common;
 using GALREVAN.FileManagementService.Models;
-using GALREVAN.FileManagementService.Models.ObjectRelations;
 
 namespace GALREVAN.FileManagementService.Business.ObjectRelations
 {

@@ -1,7 +1,6 @@
 using GALREVAN.Framework.Common;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
-using GALREVAN.FileManagementService.Models.ObjectRelations;
 
 namespace GALREVAN.FileManagementService.Business.ObjectRelations;
 

@@ -1,6 +1,7 @@
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
 using GALREVAN.Framework.ApiUtils;
+using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Entities;
 using System.Collections.Generic;
 

@@ -4,7 +4,6 @@ using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Entities;
 using GALREVAN.Framework.Entities.Enums;
 using GALREVAN.Framework.Entities.Interfaces;
-using GALREVAN.Identity.Common;
 using System;
 using System.Collections.Generic;
 using System.Linq;

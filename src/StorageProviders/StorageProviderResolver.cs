@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.Configuration;
-using GALREVAN.FileManagementService.Business.Configs;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.StorageProviders.Business;
 using System.Collections.Generic;

@@ -11,27 +11,25 @@ namespace GALREVAN.FileManagementService.Business.UserNode
 {
     public class UserNodeRepository : FileMngBaseRepository<NodeUserEntity>, IUserNodeRepository
     {
-        private readonly IDbConectionStringResolver _dbConectionStringResolver;
 
         private string TableNameUserNodeRepository
         {
             get
             {
-                return _dbContext.Model.FindEntityType(typeof(NodeUserEntity)).GetTableName();
+                return qc.Model.FindEntityType(typeof(NodeUserEntity)).GetTableName();
             }
         }
-        public UserNodeRepository(FileMngDataContext dbContext, IDbConectionStringResolver dbConectionStringResolver) : base(dbContext)
+        public UserNodeRepository(FileMngDataContext dbContext, IDbConnectionStringResolver dbConectionStringResolver) : base(dbContext, dbConectionStringResolver)
         {
-            _dbConectionStringResolver = dbConectionStringResolver;
         }
 
         public async Task<NodeUserEntity> FindAsync(Guid applicationId, Guid userId)
         {
             // Switch to the application's database first; the table name and both queries below
             // run against whichever database is current.
-            _dbContext.ChangeDatabase(_dbConectionStringResolver.GetConectionString(applicationId));
+            ChangeDatabase(applicationId);
 
-            var conn = _dbContext.Database.GetDbConnection();
+            var conn = qc.Database.GetDbConnection();
             var parameter = new Dictionary<string, object>();
             parameter.TryAdd("@applicationId", applicationId);
             parameter.TryAdd("@userId", userId);
@@ -48,9 +46,9 @@ namespace GALREVAN.FileManagementService.Business.UserNode
         /// </summary>
         public async Task<NodeUserEntity> SaveAsync(Guid applicationId, NodeUserEntity nodeUserEntity)
         {
-            _dbContext.ChangeDatabase(_dbConectionStringResolver.GetConectionString(applicationId));
+            ChangeDatabase(applicationId);
 
-            var conn = _dbContext.Database.GetDbConnection();
+            var conn = qc.Database.GetDbConnection();
             var parameter = new Dictionary<string, object>();
             parameter.TryAdd("@applicationId", applicationId);
             parameter.TryAdd("@userId", nodeUserEntity.UserId);

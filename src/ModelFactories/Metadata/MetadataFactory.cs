@@ -1,10 +1,8 @@
-using GALREVAN.FileManagementService.Common.Constants;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.Common.Extensions;
 using GALREVAN.Framework.Entities.Metadata;
 using GALREVAN.Framework.Entities.Metadata.Enums;
-using GALREVAN.Framework.Models.Metadata;
 using GALREVAN.Metadata.Business;
 using System.Globalization;
 

@@ -2,7 +2,6 @@ using Microsoft.Extensions.Configuration;
 using GALREVAN.Framework.Business;
 using GALREVAN.Framework.Configuration;
 using GALREVAN.FileManagementService.Entities;
-using GALREVAN.FileManagementService.Common.Constants;
 using GALREVAN.FileManagementService.Models;
 using Microsoft.Extensions.Logging;
 

@@ -1,0 +1,5 @@
+namespace GALREVAN.FileManagementService.Entities;
+
+public class NodeEntity : NodeBaseEntity
+{
+}

@@ -1,0 +1,18 @@
+using GALREVAN.Framework.Common.Configs;
+
+namespace GALREVAN.FileManagementService.Business;
+
+/// <summary>The library's settings, bound from the "FileSettings" section.</summary>
+public class FileSettings
+{
+    /// <summary>Per-application database settings.</summary>
+    public List<DBSettings> DBSettings { get; set; }
+
+    public DBSettings DefaultDBSetting { get; set; }
+
+    /// <summary>The address stored files are reached at, before their path.</summary>
+    public string StorageBaseUrl { get; set; }
+
+    /// <summary>The storage provider's name per application id, with a "default" entry.</summary>
+    public Dictionary<string, string> StorageProviders { get; set; } = new Dictionary<string, string>();
+}

@@ -1,0 +1,5 @@
+namespace GALREVAN.FileManagementService.Business;
+
+public interface IFolderRepository
+{
+}

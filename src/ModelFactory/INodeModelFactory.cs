@@ -1,0 +1,5 @@
+namespace GALREVAN.FileManagementService.Business.ModelFactory;
+
+public interface INodeModelFactory
+{
+}

@@ -1,0 +1,5 @@
+namespace GALREVAN.FileManagementService.Models;
+
+public class FileQueryModel : NodeQueryModel
+{
+}
