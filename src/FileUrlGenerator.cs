@@ -69,7 +69,7 @@ public class FileUrlGenerator : IFileUrlGenerator
         var t = new Framework.Common.Token.TokenObject<FileTokenContent>
         {
             ObjectId = fileEntity.Id,
-            DateTimeExpired = expiredTime.HasValue ? expiredTime.Value : DateTime.Now.AddMinutes(15),
+            ValidTo = expiredTime.HasValue ? expiredTime.Value : DateTime.Now.AddMinutes(15),
             TokenContent = new FileTokenContent
             {
                 FileId = fileEntity.Id,

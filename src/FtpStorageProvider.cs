@@ -23,5 +23,38 @@ namespace GALREVAN.FileManagementService.Business
         {
             _appSettings = appSettings;
         }
+
+        /// <summary>
+        /// Uploads the content under a new name in the FTP folder the settings name, and returns
+        /// the stored file's URL; the file's metadata gets its path in the folder.
+        /// </summary>
+        public virtual async Task<string> StoreContentAsync(FileEntity fileInfo, Stream stream, Framework.Business.RequestUser actor)
+        {
+            var fileName = Guid.NewGuid() + Path.GetExtension(fileInfo.FileMetadataObject?.FileName ?? fileInfo.Name);
+            var filePath = string.IsNullOrEmpty(_appSettings.FtpFolder) ? fileName : $"{_appSettings.FtpFolder.Trim('/')}/{fileName}";
+            var fileUrl = $"ftp://{_appSettings.FtpHost}:{_appSettings.FtpPort}/{filePath}";
+
+#pragma warning disable SYSLIB0014 // FtpWebRequest is the framework's FTP client.
+            var request = (System.Net.FtpWebRequest)System.Net.WebRequest.Create(fileUrl);
+#pragma warning restore SYSLIB0014
+            request.Method = System.Net.WebRequestMethods.Ftp.UploadFile;
+            request.Credentials = new System.Net.NetworkCredential(_appSettings.FtpUserName, _appSettings.FtpPassword);
+            request.UsePassive = true;
+            using (var requestStream = await request.GetRequestStreamAsync())
+            {
+                await stream.CopyToAsync(requestStream);
+            }
+
+            using (await request.GetResponseAsync())
+            {
+            }
+
+            if (fileInfo.FileMetadataObject != null)
+            {
+                fileInfo.FileMetadataObject.FilePath = filePath;
+            }
+
+            return fileUrl;
+        }
     }
 }

@@ -61,6 +61,8 @@ public static class ServiceCollectionExtensions
         services.AddSingleton<ITokenProvider, FileTokenProvider>();
         services.AddScoped<IFileUrlGenerator, FileUrlGenerator>();
         services.AddScoped<IFileValidator, FileValidator>();
+        services.AddScoped<FileManagementService.StorageProviders.Business.IConfigurationResolver, ConfigurationResolver>();
+        services.AddScoped<FileManagementService.StorageProviders.Business.IStorageProvider, FtpStorageProvider>();
         services.AddScoped<IStorageProviderResolver, StorageProviderResolver>();
         services.AddScoped<IFileUploadService, FileUploadService>();
         return services;

@@ -36,6 +36,7 @@ public class FileUploadService : IFileUploadService
         // inside StoreContentAsync.
         using var stream = new MemoryStream();
         await fileContent.CopyToAsync(stream);
+        stream.Position = 0;
         var fileUrl = await storageProvider.StoreContentAsync(fileInfo, stream, actor);
 
         // A null or empty URL from the provider counts as failure. It is logged and thrown as
