@@ -54,7 +54,7 @@ namespace GALREVAN.FileManagementService.Business.ModelFactories.Metadata
 
                 // Field names match case-sensitively. A name that differs only in case is treated
                 // as undeclared and falls to inference.
-                var validMetaField = metaClass.MetaFields.FirstOrDefault(x => string.Equals(x.FieldName, metaField.FieldName));
+                var validMetaField = metaClass.MetaFields.FirstOrDefault(x => string.Equals(x.FieldName, metaField?.FieldName));
                 // Null entries, empty values and blank names are skipped silently, not rejected.
                 if (metaField != null && !string.IsNullOrEmpty(metaField.FieldValues) && !string.IsNullOrWhiteSpace(metaField.FieldName))
                 {
