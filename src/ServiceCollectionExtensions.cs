@@ -51,6 +51,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IWorkContentService, WorkContentService>();
         services.AddScoped<INodeContentRepository, NodeContentRepository>();
         services.AddScoped<INodeContentService, NodeContentService>();
+        services.AddScoped<INodeRelationsRepository, NodeRelationsRepository>();
+        services.AddScoped<INodeRelationsService, NodeRelationsService>();
         services.AddScoped<IObjectRelationRepository, ObjectRelationRepository>();
         services.AddScoped<IObjectRelationService, ObjectRelationService>();
         services.AddScoped<UserNode.IUserNodeRepository, UserNodeRepository>();

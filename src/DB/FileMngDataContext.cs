@@ -4,7 +4,10 @@ using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.FileManagementService.DB;
 
-/// <summary>The file-management database; its options (provider, connection) come from the host.</summary>
+/// <summary>
+/// The file-management database; its options (provider, connection) come from the host. Tables are
+/// named after the sets; object-valued properties are kept in the string columns beside them.
+/// </summary>
 public class FileMngDataContext : DbContext, IUnitOfWork
 {
     public FileMngDataContext(DbContextOptions<FileMngDataContext> options) : base(options)
@@ -27,8 +30,29 @@ public class FileMngDataContext : DbContext, IUnitOfWork
 
     public DbSet<NodeUserEntity> NodeUserEntities { get; set; }
 
+    /// <summary>Creates the tables of the model and the stored procedures of DB/Procedures.sql.</summary>
+    public async Task CreateDatabaseAsync()
+    {
+        await Database.EnsureCreatedAsync();
+        using var script = new StreamReader(typeof(FileMngDataContext).Assembly.GetManifestResourceStream("GALREVAN.FileManagementService.DB.Procedures.sql"));
+        var batches = System.Text.RegularExpressions.Regex.Split(await script.ReadToEndAsync(), @"^\s*GO\s*$", System.Text.RegularExpressions.RegexOptions.Multiline);
+        foreach (var batch in batches.Where(x => x.Contains("CREATE PROCEDURE")))
+        {
+            await Database.ExecuteSqlRawAsync(batch);
+        }
+    }
+
     protected override void OnModelCreating(ModelBuilder modelBuilder)
     {
-        modelBuilder.Entity<NodeUserEntity>().HasKey(x => new { x.UserId, x.ApplicationId });
+        // The string columns are read through their properties, which give the JSON of the objects beside them.
+        modelBuilder.UsePropertyAccessMode(PropertyAccessMode.Property);
+        modelBuilder.Entity<NodeContentEntity>().Property(x => x.Id).HasDefaultValueSql("NEWID()");
+        modelBuilder.Entity<NodeUserEntity>(entity =>
+        {
+            entity.HasKey(x => new { x.UserId, x.ApplicationId });
+            entity.Property(x => x.UserId).HasColumnOrder(0);
+            entity.Property(x => x.RootNodeIds).HasColumnOrder(1);
+            entity.Property(x => x.ApplicationId).HasColumnOrder(2);
+        });
     }
 }

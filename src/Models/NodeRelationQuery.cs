@@ -1,5 +1,10 @@
+using GALREVAN.Framework.Common;
+
 namespace GALREVAN.FileManagementService.Models;
 
-public class NodeRelationQuery
+public class NodeRelationQuery : PaginationRequest
 {
+    public Guid? NodeId { get; set; }
+
+    public string RelationType { get; set; }
 }
