@@ -1,14 +1,17 @@
 using System.Diagnostics;
 using System.Net.Sockets;
 using GALREVAN.FileManagementService.Business;
+using GALREVAN.FileManagementService.DB;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Tests;
 
 /// <summary>
-/// The library as a host builds it: its registration over in-memory settings, with a real FTP server
-/// (Debian's python3-pyftpdlib) on 127.0.0.1 serving a temporary folder.
+/// The library as a host builds it: its registration over in-memory settings, the SQL Server stand-in
+/// on a fresh SQLite file with the schema and procedures created, and a real FTP server (Debian's
+/// python3-pyftpdlib) on 127.0.0.1 serving a temporary folder.
 /// </summary>
 public sealed class ServicesFixture : IDisposable
 {
@@ -17,6 +20,7 @@ public sealed class ServicesFixture : IDisposable
 
     public ServicesFixture()
     {
+        DatabaseFile = Path.Combine(Path.GetTempPath(), $"fms-{Guid.NewGuid()}.db");
         FtpFolder = Directory.CreateTempSubdirectory("ftp").FullName;
         var ftpPort = FreePort();
         _ftpServer = Process.Start(new ProcessStartInfo("/usr/bin/python3",
@@ -29,6 +33,7 @@ public sealed class ServicesFixture : IDisposable
             ["TokenProviderSettings:Issuer"] = "issuer",
             ["TokenProviderSettings:Audience"] = "audience",
             ["TokenProviderSettings:Key"] = "key",
+            ["FileSettings:DefaultDBSetting:ConnectionString"] = ConnectionString,
             ["FileSettings:FtpHost"] = "127.0.0.1",
             ["FileSettings:FtpPort"] = ftpPort.ToString(),
             ["FileSettings:FtpUserName"] = "tester",
@@ -44,8 +49,15 @@ public sealed class ServicesFixture : IDisposable
             [$"{ApplicationId}:MaxFileLength"] = "1000",
             [$"{ApplicationId}:DownloadUrl"] = "https://files.example/download",
         }).Build();
-        Services = new ServiceCollection().AddLogging().AddFileManagementService(Configuration).BuildServiceProvider();
+        Services = new ServiceCollection().AddLogging()
+            .AddFileManagementService(Configuration, options => options.UseSqlite(new SqlServerStandIn.SqlServerConnection(ConnectionString), true))
+            .BuildServiceProvider();
+        Get<FileMngDataContext>().CreateDatabaseAsync().GetAwaiter().GetResult();
     }
+
+    public string DatabaseFile { get; }
+
+    public string ConnectionString => $"Data Source={DatabaseFile}";
 
     public IConfiguration Configuration { get; }
 
@@ -61,6 +73,8 @@ public sealed class ServicesFixture : IDisposable
         _ftpServer.Kill();
         _ftpServer.WaitForExit();
         Directory.Delete(FtpFolder, true);
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        File.Delete(DatabaseFile);
     }
 
     private static int FreePort()

@@ -41,7 +41,7 @@ CREATE PROCEDURE [dbo].[Node_RebuildCompletePath]
     @ActorId UNIQUEIDENTIFIER
 AS
 BEGIN
-    -- Each descendant's complete path, name and code follow from the node's own, level by level.
+    -- The complete path, name and code of each descendant follow from those of the node, level by level.
     WITH [Tree] ([Id], [CompletePath], [CompleteName], [CompleteCode]) AS (
         SELECT [Id], CAST([CompletePath] AS NVARCHAR(4000)), CAST([CompleteName] AS NVARCHAR(4000)), CAST([CompleteCode] AS NVARCHAR(4000))
         FROM [NodeEntities]
