@@ -47,6 +47,9 @@ public static class ServiceCollectionExtensions
         services.AddScoped<INodeModelFactory, NodeModelFactory>();
         services.AddScoped<IFileModelFactory, FileModelFactory>();
 
+        services.AddScoped<DirectQueryNodeRepository>();
+        services.AddScoped<INodeRepository>(x => x.GetRequiredService<DirectQueryNodeRepository>());
+        services.AddScoped<IFolderRepository>(x => x.GetRequiredService<DirectQueryNodeRepository>());
         services.AddScoped<IWorkContentRepository, WorkContentRepository>();
         services.AddScoped<IWorkContentService, WorkContentService>();
         services.AddScoped<INodeContentRepository, NodeContentRepository>();

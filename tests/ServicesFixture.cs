@@ -2,6 +2,8 @@ using System.Diagnostics;
 using System.Net.Sockets;
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.DB;
+using Hangfire;
+using Hangfire.AspNetCore;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
@@ -11,12 +13,14 @@ namespace Tests;
 /// <summary>
 /// The library as a host builds it: its registration over in-memory settings, the SQL Server stand-in
 /// on a fresh SQLite file with the schema and procedures created, and a real FTP server (Debian's
-/// python3-pyftpdlib) on 127.0.0.1 serving a temporary folder.
+/// python3-pyftpdlib) on 127.0.0.1 serving a temporary folder; background jobs run on a Hangfire
+/// server with in-memory storage that builds job classes from the service provider.
 /// </summary>
 public sealed class ServicesFixture : IDisposable
 {
     public static readonly Guid ApplicationId = Guid.NewGuid();
     private readonly Process _ftpServer;
+    private readonly BackgroundJobServer _jobServer;
 
     public ServicesFixture()
     {
@@ -53,6 +57,9 @@ public sealed class ServicesFixture : IDisposable
             .AddFileManagementService(Configuration, options => options.UseSqlite(new SqlServerStandIn.SqlServerConnection(ConnectionString), true))
             .BuildServiceProvider();
         Get<FileMngDataContext>().CreateDatabaseAsync().GetAwaiter().GetResult();
+        GlobalConfiguration.Configuration.UseInMemoryStorage()
+            .UseActivator(new AspNetCoreJobActivator(Services.GetRequiredService<IServiceScopeFactory>()));
+        _jobServer = new BackgroundJobServer(new BackgroundJobServerOptions { SchedulePollingInterval = TimeSpan.FromMilliseconds(200) });
     }
 
     public string DatabaseFile { get; }
@@ -69,6 +76,7 @@ public sealed class ServicesFixture : IDisposable
 
     public void Dispose()
     {
+        _jobServer.Dispose();
         Services.Dispose();
         _ftpServer.Kill();
         _ftpServer.WaitForExit();
