@@ -145,7 +145,8 @@ WHERE
             foreach (var model in nodeContentEntities)
             {
                 var sqlCommand = "INSERT INTO " + TableName + @"
-    ([ApplicationId]
+    ([Id]
+    ,[ApplicationId]
     ,[NodeId]
     ,[ParagraphContent]
     ,[CreatedByUserId]
@@ -153,7 +154,8 @@ WHERE
     ,[LastModifiedOnDate]
     ,[ContentType]
     ,[CreatedOnDate]) 
-VALUES (@ApplicationId
+VALUES (@Id
+    ,@ApplicationId
     ,@NodeId
     ,@ParagraphContent
     ,@CreatedByUserId
@@ -166,6 +168,7 @@ VALUES (@ApplicationId
                     sqlCommand,
                     new
                     {
+                        Id = model.Id,
                         ApplicationId = model.ApplicationId,
                         NodeId = model.NodeId,
                         ParagraphContent = model.ParagraphContent,
@@ -244,8 +247,8 @@ MERGE " + TableName + @" AS target
                 sqlConditions += "[NodeId] = @NodeId AND ";
                 conditionParameters.TryAdd("@NodeId", nodeId);
             }
-            sqlConditions += "Id IN (@ListId)";
-            conditionParameters.TryAdd("@ListId", nodeContentIds.Select(i => new { Id = i }).ToList());
+            sqlConditions += "Id IN @ListId";
+            conditionParameters.TryAdd("@ListId", nodeContentIds.ToList());
 
             using var conn = GetConnection(applicationId);
             return await conn.DeleteAsync<NodeContentEntity>(TableName, BuildSelectAllColumns(), sqlConditions, conditionParameters);

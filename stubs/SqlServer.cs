@@ -99,16 +99,12 @@ namespace SqlServerStandIn
         private static readonly Regex SetItem = new(@"^\s*(?:target\.)?(\[?\w+\]?)\s*=\s*(.*?)\s*$", O);
         private static readonly Regex SourceRef = new(@"^\s*source\.\[?(\w+)\]?\s*$", O);
         private static readonly Regex DeleteNoFrom = new(@"^\s*DELETE\b(?!\s+FROM\b)", O);
-        private static readonly Regex NewId = new(@"\bNEWID\s*\(\s*\)", O);
         private static readonly Regex GetUtcDate = new(@"\bGETUTCDATE\s*\(\s*\)", O);
         private static readonly Regex CountOne = new(@"\(\s*SELECT\s+COUNT\(1\)", O);
         private static readonly Regex CountCompare = new(@"\G\s*>=\s*(@\w+)", O);
         private static readonly Regex GuidLiteral = new("'\u0001{36}'", O);
         private static readonly Regex Param = new(@"(?<![\w@])@\w+", O);
 
-        // A random (version 4) GUID as uppercase text with dashes, like EF Core's SQLite provider writes.
-        private const string NewIdSql = "(hex(randomblob(4)) || '-' || hex(randomblob(2)) || '-4' || substr(hex(randomblob(2)), 2) || '-' || " +
-            "substr('89AB', 1 + (random() & 3), 1) || substr(hex(randomblob(2)), 2) || '-' || hex(randomblob(6)))";
         // UTC now as "yyyy-MM-dd HH:mm:ss.FFFFFFF" (trailing zeros of the fraction dropped).
         private const string UtcNowSql = "(rtrim(rtrim(strftime('%Y-%m-%d %H:%M:%f', 'now'), '0'), '.'))";
         private const string ProcTable = "CREATE TABLE IF NOT EXISTS __Procedures (Name TEXT PRIMARY KEY COLLATE NOCASE, Parameters TEXT NOT NULL, Body TEXT NOT NULL)";
@@ -172,9 +168,8 @@ namespace SqlServerStandIn
             }
 
             s = CastCountComparison(s);
-            // Rule 6: DELETE table -> DELETE FROM table. Rule 9: NEWID(), GETUTCDATE().
+            // Rule 6: DELETE table -> DELETE FROM table. Rule 9: GETUTCDATE().
             s = Edit(s, DeleteNoFrom, m => m.Value + " FROM");
-            s = Edit(s, NewId, _ => NewIdSql);
             return Edit(s, GetUtcDate, _ => UtcNowSql);
         }
 

@@ -46,7 +46,6 @@ public class FileMngDataContext : DbContext, IUnitOfWork
     {
         // The string columns are read through their properties, which give the JSON of the objects beside them.
         modelBuilder.UsePropertyAccessMode(PropertyAccessMode.Property);
-        modelBuilder.Entity<NodeContentEntity>().Property(x => x.Id).HasDefaultValueSql("NEWID()");
         modelBuilder.Entity<NodeUserEntity>(entity =>
         {
             entity.HasKey(x => new { x.UserId, x.ApplicationId });

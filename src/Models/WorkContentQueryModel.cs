@@ -1,7 +1,7 @@
 namespace GALREVAN.FileManagementService.Models;
 
 /// <summary>Work-content versions: of one node, or of several.</summary>
-public class WorkContentQueryModel : NodeBaseQueryModel
+public class WorkContentQueryModel : NodeQueryModel
 {
     public Guid? ApplicationId { get; set; }
 
