@@ -311,7 +311,7 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
             }
 
             var moved = node.ParentId != null && node.ParentId != exist.ParentId;
-            var renamed = node.Name != null && !node.Name.Equals(exist.Name);
+            var renamed = (node.Name != null && !node.Name.Equals(exist.Name)) || (node.Code != null && !node.Code.Equals(exist.Code));
             if (moved)
             {
                 exist.RelatedObjectIdList = new List<string>();
@@ -320,7 +320,8 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
 
             if (renamed)
             {
-                exist.Name = node.Name;
+                exist.Name = node.Name ?? exist.Name;
+                exist.Code = node.Code ?? exist.Code;
             }
 
             if (moved || (renamed && node.CompleteName == null))
@@ -334,8 +335,6 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
                 exist.CompleteName = node.CompleteName;
             if (node.CompleteCode != null)
                 exist.CompleteCode = node.CompleteCode;
-            if (node.Code != null)
-                exist.Code = node.Code;
             if (node.Type != null)
                 exist.Type = node.Type;
             if (node.Description != null)

@@ -26,7 +26,7 @@ namespace GALREVAN.FileManagementService.Business
 
         /// <summary>
         /// Uploads the content under a new name in the FTP folder the settings name, and returns
-        /// the stored file's URL; the file's metadata gets its path in the folder.
+        /// the stored file's URL; the file's metadata gets its path in the folder and that URL.
         /// </summary>
         public virtual async Task<string> StoreContentAsync(FileEntity fileInfo, Stream stream, Framework.Business.RequestUser actor)
         {
@@ -52,6 +52,7 @@ namespace GALREVAN.FileManagementService.Business
             if (fileInfo.FileMetadataObject != null)
             {
                 fileInfo.FileMetadataObject.FilePath = filePath;
+                fileInfo.FileMetadataObject.AbsoluteUri = fileUrl;
             }
 
             return fileUrl;

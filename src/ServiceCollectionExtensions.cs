@@ -47,6 +47,10 @@ public static class ServiceCollectionExtensions
         services.AddScoped<INodeModelFactory, NodeModelFactory>();
         services.AddScoped<IFileModelFactory, FileModelFactory>();
 
+        services.AddSingleton<INodeCacheKeyBuilder, NodeCacheKeyBuilder>();
+        services.AddScoped<IMetadataRepository, MetadataRepository>();
+        services.AddScoped<IACLItemRepository, ACLItemRepository>();
+        services.AddScoped<IFileRepository, FileRepository>();
         services.AddScoped<DirectQueryNodeRepository>();
         services.AddScoped<INodeRepository>(x => x.GetRequiredService<DirectQueryNodeRepository>());
         services.AddScoped<IFolderRepository>(x => x.GetRequiredService<DirectQueryNodeRepository>());
