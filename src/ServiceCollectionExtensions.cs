@@ -64,6 +64,7 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IObjectRelationService, ObjectRelationService>();
         services.AddScoped<UserNode.IUserNodeRepository, UserNodeRepository>();
         services.AddScoped<IMetadataService, MetadataService>();
+        services.AddScoped<Nodes.Interceptors.INodeBeforeDeletedInterceptor, Nodes.Interceptors.NodeChildrenDeletedInterceptor>();
         services.AddScoped<INodeService, NodeService>();
         services.AddScoped<INodeBaseService, NodeBaseService>();
 
