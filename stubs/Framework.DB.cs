@@ -15,15 +15,19 @@ namespace GALREVAN.Framework.DB
 
     public static class DbContextExtensions
     {
-        /// <summary>Points the context at another database; a closed connection takes the new string.</summary>
+        /// <summary>
+        /// Points the context at another database; the connection is closed and takes the new string.
+        /// A connection disposed by a caller (its string then reads empty) takes the string again.
+        /// </summary>
         public static void ChangeDatabaseConnection(this DbContext dbContext, string connectionString)
         {
-            if (string.IsNullOrWhiteSpace(connectionString) || dbContext.Database.GetConnectionString() == connectionString)
+            var connection = dbContext.Database.GetDbConnection();
+            if (string.IsNullOrWhiteSpace(connectionString)
+                || (dbContext.Database.GetConnectionString() == connectionString && !string.IsNullOrEmpty(connection.ConnectionString)))
             {
                 return;
             }
 
-            var connection = dbContext.Database.GetDbConnection();
             if (connection.State != ConnectionState.Closed)
             {
                 connection.Close();
