@@ -300,6 +300,8 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
         var updated = new List<NodeEntity>();
         var created = new List<NodeEntity>();
         var passRoleCodesDown = new List<NodeEntity>();
+        var aclJobs = new List<NodeEntity>();
+        var pathJobs = new List<NodeEntity>();
         qc.ChangeTracker.Clear();
         foreach (var node in nodes)
         {
@@ -324,17 +326,21 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
                 exist.Code = node.Code ?? exist.Code;
             }
 
+            // A moved node's chains are built from its new parent; the patch's own chains (made
+            // without the stored name and code) would cut them short.
             if (moved || (renamed && node.CompleteName == null))
             {
                 await FillCompletePathInfo(applicationId, exist);
             }
-
-            if (node.CompletePath != null)
-                exist.CompletePath = node.CompletePath;
-            if (node.CompleteName != null)
-                exist.CompleteName = node.CompleteName;
-            if (node.CompleteCode != null)
-                exist.CompleteCode = node.CompleteCode;
+            else
+            {
+                if (node.CompletePath != null)
+                    exist.CompletePath = node.CompletePath;
+                if (node.CompleteName != null)
+                    exist.CompleteName = node.CompleteName;
+                if (node.CompleteCode != null)
+                    exist.CompleteCode = node.CompleteCode;
+            }
             if (node.Type != null)
                 exist.Type = node.Type;
             if (node.Description != null)
@@ -359,6 +365,23 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
                 exist.ObjectType = node.ObjectType;
             if (node.RelatedObjectIdList != null && node.RelatedObjectIdList.Any())
                 exist.RelatedObjectIdList = node.RelatedObjectIdList;
+            // The typed relation FillRelationInfo sets from ObjectType.
+            if (node.RelatedBaseCategory != null)
+                exist.RelatedBaseCategory = node.RelatedBaseCategory;
+            if (node.RelatedFondId != null)
+                exist.RelatedFondId = node.RelatedFondId;
+            if (node.RelatedArchiveTypeId != null)
+                exist.RelatedArchiveTypeId = node.RelatedArchiveTypeId;
+            if (node.RelatedRecordCollectionId != null)
+                exist.RelatedRecordCollectionId = node.RelatedRecordCollectionId;
+            if (node.RelatedRecordId != null)
+                exist.RelatedRecordId = node.RelatedRecordId;
+            if (node.RelatedProjectId != null)
+                exist.RelatedProjectId = node.RelatedProjectId;
+            if (node.RelatedTaskId != null)
+                exist.RelatedTaskId = node.RelatedTaskId;
+            if (node.RelatedRespartnerId != null)
+                exist.RelatedRespartnerId = node.RelatedRespartnerId;
             if (node.LabelsObjs != null)
                 exist.LabelsObjs = node.LabelsObjs;
             if (node.FileMetadataObject != null)
@@ -388,9 +411,9 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
             updated.Add(exist);
 
             if (aclChanged && loopUpdateChildrenAcl)
-                BackgroundJob.Enqueue(() => UpdateChildrenAclJob(applicationId, exist.Id, actorId));
+                aclJobs.Add(exist);
             if ((moved || renamed) && loopUpdateCompletePath)
-                await UpdateChildrenCompletePathJobQueue(applicationId, actorId, exist);
+                pathJobs.Add(exist);
             if (node.RelatedRoleCodeObjects != null && loopUpdateChildrenRelatedRoleCodes)
                 passRoleCodesDown.Add(exist);
         }
@@ -399,11 +422,18 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
         qc.ChangeTracker.Clear();
         await SaveAclObjectAsync(applicationId, updated);
         await SaveAllMetadataAsync(applicationId, updated);
+        // Queued once the rows are stored, so the jobs read the new parent, name and access list.
+        foreach (var node in aclJobs)
+            BackgroundJob.Enqueue(() => UpdateChildrenAclJob(applicationId, node.Id, actorId));
+        foreach (var node in pathJobs)
+            await UpdateChildrenCompletePathJobQueue(applicationId, actorId, node);
         foreach (var node in passRoleCodesDown)
             await SaveDescendantsRelatedRoleCodesAsync(applicationId, node, actorId);
-        if (created.Any())
+        // One by one, so a parent created in the same call is stored before its child's complete
+        // path is built from it.
+        foreach (var node in created)
         {
-            updated.AddRange(await SaveAsync(applicationId, created, loopUpdateCompletePath, refreshCache, actorId));
+            updated.AddRange(await SaveAsync(applicationId, new[] { node }, loopUpdateCompletePath, refreshCache, actorId));
         }
 
         foreach (var item in updated)

@@ -101,10 +101,16 @@ namespace GALREVAN.Framework.Entities
         }
     }
 
+    /// <summary>Two entities of one type with the same (set) Id are equal, however they were read.</summary>
     public class BaseIdEntity : BaseEntity, IIdEntity
     {
         [System.ComponentModel.DataAnnotations.Key]
         public Guid Id { get; set; }
+
+        public override bool Equals(object obj) =>
+            ReferenceEquals(this, obj) || (obj is BaseIdEntity other && other.GetType() == GetType() && Id != Guid.Empty && other.Id == Id);
+
+        public override int GetHashCode() => Id == Guid.Empty ? base.GetHashCode() : Id.GetHashCode();
     }
 
     public abstract class AggregateRoot : BaseIdEntity, IAggregateRoot

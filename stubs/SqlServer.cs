@@ -104,6 +104,8 @@ namespace SqlServerStandIn
         private static readonly Regex CountCompare = new(@"\G\s*>=\s*(@\w+)", O);
         private static readonly Regex GuidLiteral = new("'\u0001{36}'", O);
         private static readonly Regex Param = new(@"(?<![\w@])@\w+", O);
+        private static readonly Regex CreateTable = new(@"^\s*CREATE\s+TABLE\b", O);
+        private static readonly Regex TextColumn = new(@"""\s+TEXT\b", O);
 
         // UTC now as "yyyy-MM-dd HH:mm:ss.FFFFFFF" (trailing zeros of the fraction dropped).
         private const string UtcNowSql = "(rtrim(rtrim(strftime('%Y-%m-%d %H:%M:%f', 'now'), '0'), '.'))";
@@ -168,6 +170,13 @@ namespace SqlServerStandIn
             }
 
             s = CastCountComparison(s);
+            // Rule 11: text columns (EF Core's CREATE TABLE) compare ignoring case, as under SQL
+            // Server's default collation, where a uniqueidentifier also equals its lowercase text.
+            if (CreateTable.IsMatch(s))
+            {
+                s = Edit(s, TextColumn, m => m.Value + " COLLATE NOCASE");
+            }
+
             // Rule 6: DELETE table -> DELETE FROM table. Rule 9: GETUTCDATE().
             s = Edit(s, DeleteNoFrom, m => m.Value + " FROM");
             return Edit(s, GetUtcDate, _ => UtcNowSql);
