@@ -273,8 +273,8 @@ WHERE
             NodeEntity exist;
             foreach (var node in nodes)
             {
-                // The returned type is discarded, so this call never changes node.Type.
-                GetDefaultNodeType(node);
+                node.Type ??= GetDefaultNodeType(node);
+                node.NodeTypeObj ??= NodeTypeEnum.Folder;
                 exist = null;
                 // An empty id marks a new node; it gets a fresh id here so that BuildNodeCode, the
                 // path fill and the ACL and metadata rows all use the final id.

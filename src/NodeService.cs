@@ -376,9 +376,8 @@ namespace GALREVAN.FileManagementService.Business
                 throw new ArgumentException("The complete code or complete name are not correct.");
             }
 
-            // Stays Guid.Empty when the path contains only the target code, giving the new node no
-            // real parent.
-            var parentId = Guid.Empty;
+            // Stays null when the path contains only the target code, giving the new node no parent.
+            Guid? parentId = null;
             // Every path element other than the target code becomes a default node. Ids come from
             // "Default-{applicationId}-{code}", so repeating the call yields the same ids and the
             // saves become upserts rather than duplicates.
@@ -387,11 +386,11 @@ namespace GALREVAN.FileManagementService.Business
                 if (splitedCode[i] != code)
                 {
                     var elementCode = splitedCode[i];
-                    // parentId is set to this element's own generated id, so after the loop it
-                    // holds the id of the last non-target element. The target node is attached to
-                    // that.
-                    parentId = GuidUtils.GenerateGuidFromString($"Default-{applicationId}-{elementCode}");
-                    var elementModel = NodeUtils.CreateDefaultNode(applicationId, parentId, splitedCode[i], splitedName[i], actor.UserId);
+                    // Each element hangs under the one before it, so after the loop parentId holds
+                    // the id of the last non-target element. The target node is attached to that.
+                    var elementId = GuidUtils.GenerateGuidFromString($"Default-{applicationId}-{elementCode}");
+                    var elementModel = NodeUtils.CreateDefaultNode(applicationId, elementId, splitedCode[i], splitedName[i], actor.UserId, parentId);
+                    parentId = elementId;
                     nodeList.Add(elementModel);
                 }
             }

@@ -167,11 +167,32 @@ public class NodeServiceTests
         var created = await Service.CreateNodeByCodeIfNotExist(app, model, alice);
         var again = await Service.CreateNodeByCodeIfNotExist(app, model, alice);
 
+        var a = await Service.FindByCodeAsync(app, "a");
         var b = await Service.FindByCodeAsync(app, "b");
-        Assert.Equal(("Alpha", "Beta"), ((await Service.FindByCodeAsync(app, "a")).Name, b.Name));
+        Assert.Equal(("Alpha", null, "Beta", a.Id), (a.Name, a.ParentId, b.Name, b.ParentId));
         Assert.Equal(("Gamma", "made on demand", b.Id, alice.UserId), (created.Name, created.Description, created.ParentId, created.OwnerId));
+        Assert.Equal(("a/b/c", "Alpha/Beta/Gamma"), (created.CompleteCode, created.CompleteName));
+        Assert.Equal(["a", "b", "c"], (await Service.GetAncestors(app, created.Id)).Select(x => x.Code));
         Assert.Equal(created.Id, again.Id);
         Assert.Equal(3, await Service.GetCountAsync(app, new NodeQueryModel { GetRecursive = true }));
+        var alone = new NodeCreateIfNotExistRequestModel { Code = "z", Name = "Zed", CompleteCode = "z", CompleteName = "Zed" };
+        Assert.Null((await Service.CreateNodeByCodeIfNotExist(app, alone, alice)).ParentId);
+    }
+
+    [Fact]
+    public async Task NodesSavedWithoutATypeAreListedAsFoldersOfTheDefaultType()
+    {
+        var app = Guid.NewGuid();
+        var alice = Nodes.User("alice");
+        var docs = (await Service.SaveAsync(app, new NodeEntity { Name = "Docs" }, false, false, alice)).Id;
+        await Service.SaveAsync(app, new NodeEntity { Name = "Bills", ParentId = docs }, false, false, alice);
+        await Service.SaveAsync(app, new NodeEntity { Name = "Deeds", ParentId = docs }, false, false, alice);
+
+        Assert.Equal(["Bills", "Deeds"], (await Service.FindAsync(app, string.Empty, docs, true, true, false, alice)).Descendants.Select(x => x.Name).Order());
+        Assert.Equal(["Bills", "Deeds"], Names(await Service.ListByParentAsync(app, docs, NodeTypeEnum.Folder)));
+        Assert.Equal(2, await Service.GetCountAsync(app, new NodeQueryModel { ParentId = docs }));
+        Assert.Equal(["Bills", "Deeds", "Docs"], Names(await Service.ListFoldersByUserAsync(app, "folder-map", alice)));
+        Assert.False(await Service.IsCodeAvailableAsync(app, "folder-map", "docs", null));
     }
 
     [Fact]
@@ -229,7 +250,7 @@ public class NodeServiceTests
         Assert.Equal(["Q3"], Names(await Service.ListFoldersByLabelsDescendantsAsync(app, ["urgent"], bob)));
         Assert.Equal(["urgent"], (await Service.ListLabelsByUserAsync(app, bob, false)).Select(x => x.ObjectCode));
         Assert.Equal(["draft", "urgent"], (await Service.ListLabelsByUserAsync(app, bob, true)).Select(x => x.ObjectCode).Order());
-        Assert.Equal(["urgent"], (await Service.ListLabelsByUserFoldersAsync(app, null, bob)).Select(x => x.ObjectCode));
+        Assert.Equal(["urgent"], (await Service.ListLabelsByUserFoldersAsync(app, "folder-map", bob)).Select(x => x.ObjectCode));
         Assert.Equal(["urgent"], (await Service.FindAsync(app, plans)).LabelsObjs.Select(x => x.ObjectCode));
     }
 
