@@ -423,10 +423,15 @@ public class DirectQueryNodeRepository : NodeBaseRepository, INodeRepository, IF
         await SaveAclObjectAsync(applicationId, updated);
         await SaveAllMetadataAsync(applicationId, updated);
         // Queued once the rows are stored, so the jobs read the new parent, name and access list.
-        foreach (var node in aclJobs)
-            BackgroundJob.Enqueue(() => UpdateChildrenAclJob(applicationId, node.Id, actorId));
+        // A node's path job waits for its access-list job, which writes its descendants' whole rows.
+        var aclJobIds = aclJobs.ToDictionary(x => x.Id, node => BackgroundJob.Enqueue(() => UpdateChildrenAclJob(applicationId, node.Id, actorId)));
         foreach (var node in pathJobs)
-            await UpdateChildrenCompletePathJobQueue(applicationId, actorId, node);
+        {
+            if (aclJobIds.TryGetValue(node.Id, out var aclJobId) && aclJobId != null)
+                BackgroundJob.ContinueJobWith(aclJobId, () => UpdateChildrenCompletePathJob(applicationId, node.Id, actorId));
+            else
+                await UpdateChildrenCompletePathJobQueue(applicationId, actorId, node);
+        }
         foreach (var node in passRoleCodesDown)
             await SaveDescendantsRelatedRoleCodesAsync(applicationId, node, actorId);
         // One by one, so a parent created in the same call is stored before its child's complete

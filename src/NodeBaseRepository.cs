@@ -270,6 +270,7 @@ WHERE
             // a child path rebuild.
             bool reorder = false;
             var updated = new List<NodeEntity>();
+            var pathJobs = new List<NodeEntity>();
             NodeEntity exist;
             foreach (var node in nodes)
             {
@@ -397,7 +398,7 @@ WHERE
                     // children show their old paths until that job finishes.
                     if (reorder && loopUpdateCompletePath)
                     {
-                        await UpdateChildrenCompletePathJobQueue(applicationId, actorId, exist);
+                        pathJobs.Add(exist);
                     }
                     updated.Add(exist);
                 }
@@ -439,6 +440,12 @@ WHERE
             // node ids.
             await SaveAclObjectAsync(applicationId, updated);
             await SaveAllMetadataAsync(applicationId, updated);
+            // Queued once the rows are stored, so the jobs read the new parent, name and code.
+            foreach (var item in pathJobs)
+            {
+                exist = item;
+                await UpdateChildrenCompletePathJobQueue(applicationId, actorId, exist);
+            }
 
             if (refreshCache)
             {

@@ -364,6 +364,26 @@ public class NodeServiceTests
     }
 
     [Fact]
+    public async Task MovingAFolderAgainAndAgainRewritesItsChildrensPathsAfterTheirAccessLists()
+    {
+        var app = Guid.NewGuid();
+        var alice = Nodes.User("alice");
+        var branch = (await Service.SaveAsync(app, Nodes.Folder("Branch"), false, false, alice)).Id;
+        var leaf = (await Service.SaveAsync(app, Nodes.Folder("Leaf", branch), false, false, alice)).Id;
+        foreach (var twig in await Service.SaveAsync(app, Enumerable.Range(1, 6).Select(x => Nodes.Folder($"Twig{x}", branch)), false, alice))
+        {
+            await Service.SaveAsync(app, Nodes.Folder("Bud", twig.Id), false, false, alice);
+        }
+
+        for (var move = 1; move <= 8; move++)
+        {
+            var tree = (await Service.SaveAsync(app, Nodes.Folder($"Tree{move}"), false, false, alice)).Id;
+            await Service.PatchUpdateInfoAsync(app, branch, new NodeEntity { ParentId = tree }, alice);
+            Assert.True(await Nodes.Eventually(async () => (await Service.FindAsync(app, leaf)).CompleteName == $"Tree{move}/Branch/Leaf"));
+        }
+    }
+
+    [Fact]
     public async Task TypedNodesGoUnderTheirTypeRootAndEachUserGetsOneNode()
     {
         var app = Guid.NewGuid();
