@@ -142,9 +142,9 @@ namespace GALREVAN.FileManagementService.Business
                 return queryString;
             }
 
-            // Each compare fragment starts with its combine operator, so the first three
-            // characters are dropped; e.g. "AND  (x)" loses "AND" and "OR  (x)" loses "OR ".
-            return queryString[3..queryString.Length];
+            // Each compare fragment starts with the filter's combine operator, so that operator is
+            // dropped from the first; e.g. "AND  (x)" loses "AND", and without an operator nothing.
+            return queryString[ToSqlCombineOperator(metadataFilter.LinkCombineOperators).Length..queryString.Length];
         }
 
         /// <summary>

@@ -354,6 +354,20 @@ MERGE " + TableName + @" AS target
             return base.BuildSortExpression(queryModel);
         }
 
+        protected override string BuildSearchExpression(IEnumerable<string> keywords, Dictionary<string, object> conditionParameters)
+        {
+            // A paragraph matches when its text holds one of the keywords, each in its own parameter.
+            var searchableFields = new[] { nameof(NodeContentEntity.ParagraphContent) };
+            var conditions = new List<string>();
+            foreach (var keyword in keywords)
+            {
+                var parameterKey = $"@ParagraphSearch{conditionParameters.Count}";
+                conditionParameters.Add(parameterKey, keyword);
+                conditions.Add(searchableFields.BuildContainsQueryString(parameterKey));
+            }
+            return string.Join(" OR", conditions);
+        }
+
         #endregion
 
     }

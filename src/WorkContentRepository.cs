@@ -287,6 +287,7 @@ namespace GALREVAN.FileManagementService.Business
                     exist.ApplicationId = applicationId;
                     exist.NodeTypeObj = workContent.NodeTypeObj;
                     exist.StatusObj = workContent.StatusObj;
+                    exist.Type = workContent.Type;
                     exist.Description = workContent.Description;
                     exist.SortOrder = workContent.SortOrder;
                     exist.CompletePath = workContent.CompletePath;
@@ -295,6 +296,7 @@ namespace GALREVAN.FileManagementService.Business
                     exist.ImageUrl = workContent.ImageUrl;
                     exist.MappedId = workContent.MappedId;
                     exist.MappedPath = workContent.MappedPath;
+                    exist.Keywords = workContent.Keywords;
                     // ParentId, Name and Code are kept when the incoming value is null. All other
                     // fields are overwritten, even with null.
                     if (workContent.ParentId is not null && workContent.ParentId != exist.ParentId)
@@ -325,6 +327,9 @@ namespace GALREVAN.FileManagementService.Business
                     }
                     exist.IsDeleted = workContent.IsDeleted;
                     exist.IsPublish = workContent.IsPublish;
+                    exist.PublishOnDate = workContent.PublishOnDate;
+                    exist.PublishStartDate = workContent.PublishStartDate;
+                    exist.PublishEndDate = workContent.PublishEndDate;
                     exist.IsSearchable = workContent.IsSearchable;
                     exist.RelatedBaseCategory = workContent.RelatedBaseCategory;
                     exist.RelatedFondId = workContent.RelatedFondId;
@@ -339,8 +344,11 @@ namespace GALREVAN.FileManagementService.Business
                     exist.RelatedObject2 = workContent.RelatedObject2;
                     exist.RelatedObject2Type = workContent.RelatedObject2Type;
                     exist.RelatedFileId = workContent.RelatedFileId;
+                    exist.RelatedObjectIds = workContent.RelatedObjectIds;
+                    exist.RelatedObjsJson = workContent.RelatedObjsJson;
                     exist.WorkflowStatus = workContent.WorkflowStatus;
                     exist.WorkflowState = workContent.WorkflowState;
+                    exist.Content = workContent.Content;
                     exist.MetadataObj = workContent.MetadataObj;
                     exist.FileMetadataObject = workContent.FileMetadataObject;
                     exist.MetadataContentObj = workContent.MetadataContentObj;
@@ -470,11 +478,13 @@ namespace GALREVAN.FileManagementService.Business
             {
 
                 // The metadata builder may add its own entries to conditionParameters. An empty
-                // result adds no condition.
+                // result adds no condition; it reads @ApplicationIds and the name MetadataEntity,
+                // which is pointed at the real table name here.
                 var queryBuilder = query.BuildMetadataQuery<WorkContentEntity>(conditionParameters);
                 if (!string.IsNullOrEmpty(queryBuilder))
                 {
-                    sql = $@"{sql} AND {queryBuilder} ";
+                    conditionParameters.TryAdd(@"@ApplicationIds", new[] { applicationId });
+                    sql = $@"{sql} AND {queryBuilder.Replace(nameof(MetadataEntity), MetadataEntityTableName)} ";
                 }
             }
 

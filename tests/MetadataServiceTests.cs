@@ -158,6 +158,18 @@ public class MetadataServiceTests
     }
 
     [Fact]
+    public async Task AFilterWithoutALinkOperatorMatchesByItsOneCompare()
+    {
+        var app = Guid.NewGuid();
+        Guid a = await NodeAsync(app, "A"), b = await NodeAsync(app, "B");
+        await Service.AddAsync(app, a, Text("Color", "blue"), _actor);
+        await Service.AddAsync(app, b, Text("Color", "red"), _actor);
+        var query = new MetadataQuery { MetaDataQueries = [new() { Filters = [new() { FieldName = "Color", Compare = [new() { FieldOperator = "EQ", DataType = "TEXT", FieldValues = "blue" }] }] }] };
+
+        Assert.Equal([a], await Service.ListNodeIdsAsync(app, query));
+    }
+
+    [Fact]
     public async Task SavingInvalidatesTheCachedNode()
     {
         var app = Guid.NewGuid();

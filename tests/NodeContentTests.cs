@@ -66,6 +66,16 @@ public class NodeContentTests
     }
 
     [Fact]
+    public async Task SearchFindsTheParagraphsThatHoldTheText()
+    {
+        var app = Guid.NewGuid();
+        await Service.AddAsync(app, Guid.NewGuid(), new[] { Paragraph("the quick fox"), Paragraph("a lazy dog"), Paragraph("a bird") }, _actor);
+
+        Assert.Equal(new[] { "the quick fox" }, (await Service.ListAllAsync(app, new NodeContentQueryModel { FullTextSearch = "fox" })).Select(x => x.ParagraphContent));
+        Assert.Equal(1, await Service.GetCountAsync(app, new NodeContentQueryModel { FullTextSearch = "a", ListTextSearch = new[] { "dog", "fox" } }));
+    }
+
+    [Fact]
     public async Task ListsTakePageOneOfTwentyByParagraphDescending()
     {
         var app = Guid.NewGuid();

@@ -1,6 +1,8 @@
 using GALREVAN.FileManagementService.Business;
 using GALREVAN.FileManagementService.Entities;
 using GALREVAN.FileManagementService.Models;
+using GALREVAN.Framework.Business;
+using GALREVAN.Framework.Entities.Metadata.Enums;
 
 namespace Tests;
 
@@ -55,6 +57,35 @@ public class WorkContentTests
         Assert.Null(await Service.FindAsync(app, saved[1].Id));
         Assert.Equal(2, (await Service.ListByNodeAsync(app, node, new WorkContentQueryModel())).Count());
         Assert.Empty(await Service.ListByNodeAsync(Guid.NewGuid(), node, new WorkContentQueryModel()));
+    }
+
+    [Fact]
+    public async Task SavingAVersionAgainReplacesItsContentAndType()
+    {
+        var app = Guid.NewGuid();
+        var version = Version(Guid.NewGuid(), "draft");
+        version.Content = "first text";
+        var saved = await Service.SaveAsync(app, version, Guid.NewGuid());
+
+        var changed = Version(version.FkNodeId, "final");
+        (changed.Id, changed.Content, changed.Type) = (saved.Id, "second text", "contract-map");
+        await Service.SaveAsync(app, changed, Guid.NewGuid());
+
+        var reread = await Service.FindAsync(app, saved.Id, true);
+        Assert.Equal(("final", "second text", "contract-map"), (reread.Name, reread.Content, reread.Type));
+    }
+
+    [Fact]
+    public async Task VersionsAreFilteredByTheirMetadata()
+    {
+        var app = Guid.NewGuid();
+        var node = Guid.NewGuid();
+        var saved = (await Service.SaveAsync(app, new[] { Version(node, "signed"), Version(node, "draft") }, Guid.NewGuid())).ToList();
+        var state = new MetadataEntity { MetaFieldName = "State", FieldType = MetafieldTypeEnum.Text, StringValue = "signed" };
+        await _fixture.Get<IMetadataService>().AddAsync(app, saved[0].Id, state, new RequestUser { UserId = Guid.NewGuid() });
+        var query = new WorkContentQueryModel { MetaDataQueries = [new() { Filters = [new() { FieldName = "State", LinkCombineOperators = "AND", Compare = [new() { FieldOperator = "EQ", DataType = "TEXT", FieldValues = "signed" }] }] }] };
+
+        Assert.Equal(new[] { "signed" }, (await Service.GetAllAsync(app, query)).Content.Select(x => x.Name));
     }
 
     [Fact]
