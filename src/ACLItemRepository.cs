@@ -42,7 +42,6 @@ public class ACLItemRepository : FileMngBaseRepository<ACLItemEntity>, IACLItemR
     public string BuildListViewableNodesQueryString(Guid applicationId, IEnumerable<string> queryUsers, IEnumerable<string> queryRoles,
         Dictionary<string, object> conditionParameters)
     {
-        ArgumentNullException.ThrowIfNull(conditionParameters);
         var principals = new[]
         {
             BuildPrincipalsCondition(queryUsers, ObjectType.User, conditionParameters),

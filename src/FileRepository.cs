@@ -90,7 +90,6 @@ public class FileRepository : FileMngBaseRepository<NodeEntity>, IFileRepository
 
     public async Task<FileEntity> CreateAsync(Guid applicationId, FileEntity obj, Guid actorId)
     {
-        ArgumentNullException.ThrowIfNull(obj);
         var node = AutoMapperUtils.AutoMap<FileEntity, NodeEntity>(obj);
         node.Id = node.Id == Guid.Empty ? Guid.NewGuid() : node.Id;
         node.ApplicationId = applicationId;
@@ -109,7 +108,6 @@ public class FileRepository : FileMngBaseRepository<NodeEntity>, IFileRepository
     /// <summary>Writes every field of obj onto the stored file; only its creation fields stay.</summary>
     public async Task<FileEntity> UpdateAsync(Guid applicationId, FileEntity obj, Guid actorId)
     {
-        ArgumentNullException.ThrowIfNull(obj);
         var stored = await FindStoredAsync(applicationId, obj.Id, false);
         var node = AutoMapperUtils.AutoMap<FileEntity, NodeEntity>(obj);
         node.ApplicationId = applicationId;
@@ -282,7 +280,6 @@ public class FileRepository : FileMngBaseRepository<NodeEntity>, IFileRepository
     /// <summary>A super user sees every file; others see the files they own or that have an access item for them.</summary>
     private IQueryable<NodeEntity> VisibleTo(IQueryable<NodeEntity> files, Guid applicationId, RequestUser actor)
     {
-        ArgumentNullException.ThrowIfNull(actor);
         if (actor.IsSuperUser)
         {
             return files;
@@ -294,7 +291,6 @@ public class FileRepository : FileMngBaseRepository<NodeEntity>, IFileRepository
 
     private async Task<NodeEntity> PatchAsync(Guid applicationId, Guid fileId, FileEntity patch, Guid actorId)
     {
-        ArgumentNullException.ThrowIfNull(patch);
         var stored = await FindStoredAsync(applicationId, fileId, false);
         foreach (var property in qc.Entry(stored).Properties)
         {

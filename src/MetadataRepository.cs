@@ -213,14 +213,10 @@ INSERT INTO {TableName} ({string.Join(",", Columns.Select(x => $"[{x}]"))}) VALU
         return condition;
     }
 
-    /// <summary>The sort fields that name a column of the table; SortOrder then MetaFieldName without any.</summary>
+    /// <summary>The sort given; SortOrder then MetaFieldName without one.</summary>
     private string BuildSort(string sort)
     {
-        var columns = Columns.ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var fields = (QueryUtils.FormatSortInput(sort) ?? string.Empty)
-            .Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
-            .Where(x => columns.Contains(x[1..])).ToList();
-        return fields.Any() ? string.Join(",", fields) : $"+{nameof(MetadataEntity.SortOrder)},+{nameof(MetadataEntity.MetaFieldName)}";
+        return string.IsNullOrWhiteSpace(sort) ? $"+{nameof(MetadataEntity.SortOrder)},+{nameof(MetadataEntity.MetaFieldName)}" : QueryUtils.FormatSortInput(sort);
     }
 
     #endregion

@@ -95,10 +95,4 @@ public class NodeRelationsRepository : FileMngBaseRepository<NodeRelationsEntity
         await qc.SaveChangesAsync();
         return relations;
     }
-
-    protected override string BuildSortExpression(PaginationRequest queryModel)
-    {
-        // With no sort given, the newest relations come first.
-        return string.IsNullOrWhiteSpace(queryModel.Sort) ? $"-{nameof(NodeRelationsEntity.CreatedOnDate)}" : base.BuildSortExpression(queryModel);
-    }
 }

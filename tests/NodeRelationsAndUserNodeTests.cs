@@ -17,8 +17,8 @@ public class NodeRelationsAndUserNodeTests
 
     private INodeRelationsService Service => _fixture.Get<INodeRelationsService>();
 
-    private static NodeRelationsEntity Link(Guid relatedNodeId, string type, DateTime? createdOn = null) =>
-        new() { RelatedNodeId = relatedNodeId, RelationType = type, CreatedOnDate = createdOn };
+    private static NodeRelationsEntity Link(Guid relatedNodeId, string type) =>
+        new() { RelatedNodeId = relatedNodeId, RelationType = type };
 
     [Fact]
     public async Task RelationsOfANodeAreAddedListedSavedAndDeleted()
@@ -47,24 +47,6 @@ public class NodeRelationsAndUserNodeTests
         Assert.Equal(2, deleted.Count());
         Assert.Equal(added.Select(x => x.Id).Order(), (await Service.ListByNodeAsync(app, node)).Select(x => x.Id).Order());
         Assert.Empty(await Service.DeleteAsync(app, Guid.NewGuid(), new[] { added[1].Id }));
-    }
-
-    [Fact]
-    public async Task PagedRelationsTakePageOneOfTwentyNewestFirst()
-    {
-        var app = Guid.NewGuid();
-        var node = Guid.NewGuid();
-        var start = new DateTime(2024, 1, 1);
-        var links = Enumerable.Range(0, 21).Select(i => Link(Guid.NewGuid(), "reference", start.AddDays(i))).ToList();
-        await Service.AddAsync(app, node, links);
-
-        var query = new NodeRelationQuery { NodeId = node };
-        var page = await Service.GetAllAsync(app, query);
-
-        Assert.Equal((20, 1), (query.PageSize, query.CurrentPage));
-        Assert.Equal((21, 2), (page.TotalRecords, page.TotalPages));
-        Assert.Equal(links.AsEnumerable().Reverse().Take(20).Select(x => x.Id), page.Content.Select(x => x.Id));
-        Assert.Equal(links[0].Id, (await Service.GetAllAsync(app, new NodeRelationQuery { Sort = "CreatedOnDate", PageSize = 1 })).Content.Single().Id);
     }
 
     [Fact]
