@@ -92,8 +92,8 @@ public class PermissionValidatorTests
 
         Assert.Equal([true, false, false, false, false, false, false], Flags(validator, ownAcl, actor, [grantingAncestor]));
         Assert.False(validator.AllowToView(ownAcl, actor, [Node(UserEntry(AccessType.View, id: Guid.NewGuid().ToString()))]));
-        // Ancestor entries count only when the item has entries of its own.
-        Assert.False(validator.AllowToView(Node(), actor, [grantingAncestor]));
+        // An item with no entries of its own is judged by those of its ancestors.
+        Assert.True(validator.AllowToView(Node(), actor, [grantingAncestor]));
 
         var related = Node();
         related.RelatedRoleCodeObjects = ["R1"];

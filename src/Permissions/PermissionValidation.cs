@@ -57,14 +57,14 @@ namespace GALREVAN.FileManagementService.Business.Permissions
             // cast yields null and the next line throws.
             var g = entity as INodeRelationBase;
             // A role link on the item grants view even when the item has no access-list entries.
-            if (g.RelatedRoleCodeObjects != null && g.RelatedRoleCodeObjects.Any() && g.RelatedRoleCodeObjects.Any(x => userRoles.Contains(x)))
+            if (g.RelatedRoleCodeObjects != null && g.RelatedRoleCodeObjects.Any() && userRoles != null && g.RelatedRoleCodeObjects.Any(x => userRoles.Contains(x)))
             {
                 return true;
             }
 
             // Inherited access: a role linked to any ancestor folder, or owning any ancestor,
             // grants view of everything below it.
-            if (nodeAncestors != null && nodeAncestors.Any() && (nodeAncestors
+            if (nodeAncestors != null && nodeAncestors.Any() && (userRoles != null && nodeAncestors
                 .Where(x => x.RelatedRoleCodeObjects != null)
                 .SelectMany(x => x.RelatedRoleCodeObjects).Any(x => userRoles.Contains(x))
                 || nodeAncestors.Any(x => x.OwnerId.HasValue && x.OwnerId.Value.ToString() == userId)))
@@ -73,9 +73,8 @@ namespace GALREVAN.FileManagementService.Business.Permissions
             }
 
             var list = entity.CombineACLItems(nodeAncestors);
-            // Ancestor entries are combined above, but an item with no access-list entries of its
-            // own is still denied here, whatever the ancestors grant.
-            if (!this.IsValidACL(entity))
+            // An item with no access-list entries of its own is judged by those of its ancestors.
+            if (!list.Any())
             {
                 return false;
             }
@@ -212,13 +211,13 @@ namespace GALREVAN.FileManagementService.Business.Permissions
                 return true;
             }
 
-            if (!this.IsValidACL(entity))
+            if (!this.ActorContainsRight(actor, "F028") || !this.IsValidACL(entity))
             {
                 return false;
             }
 
-            // Same entry test as set-permission, but without the F028 requirement, so a matching
-            // MANAGE or SHARE entry alone makes the actor a manager.
+            // Same entry test as set-permission, F028 requirement included, so a matching MANAGE
+            // or SHARE entry alone does not make the actor a manager.
             return entity.ACLObject.ACLItems.Any(x => (x.AccessType == AccessType.MANAGE || x.AccessType == AccessType.SHARE) && this.ACLFilter(x, actor));
         }
 

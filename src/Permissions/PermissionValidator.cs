@@ -74,8 +74,8 @@ namespace GALREVAN.FileManagementService.Business.Permissions
             // the entity's own ACL items.
             var combinedACLItems = entity.CombineACLItems(nodeAncestors);
 
-            //If entity doesn't have any acl, then don't allow view
-            if (!IsValidACL(entity))
+            //If neither entity nor its ancestors have any acl, then don't allow view
+            if (!combinedACLItems.Any())
             {
                 return false;
             }
