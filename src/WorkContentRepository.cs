@@ -275,10 +275,11 @@ namespace GALREVAN.FileManagementService.Business
                 }
                 else
                 {
-                    // This lookup does not filter by ApplicationId or IsDeleted. A soft-deleted
-                    // row with this id is updated in place, and it takes the IsDeleted value sent
-                    // by the caller.
-                    exist = await qc.WorkContentEntities.AsNoTracking().Where(x => x.Id == workContent.Id).FirstOrDefaultAsync();
+                    // This lookup filters by ApplicationId but not IsDeleted. A soft-deleted row
+                    // with this id is updated in place, and it takes the IsDeleted value sent by
+                    // the caller. An id of another application's row is not found here, so its
+                    // insert is refused by the key and that row stays as it is.
+                    exist = await qc.WorkContentEntities.AsNoTracking().Where(x => x.Id == workContent.Id && x.ApplicationId == applicationId).FirstOrDefaultAsync();
                 }
 
                 workContent.ApplicationId = applicationId;
@@ -423,7 +424,7 @@ namespace GALREVAN.FileManagementService.Business
             using (var conn = GetConnection(applicationId))
             {
                 return await conn.GetCountAsync(
-                    WorkContentEntityTableName,
+                    $@"{WorkContentEntityTableName} n",
                     conditionQuery,
                     param
                     );
@@ -431,17 +432,17 @@ namespace GALREVAN.FileManagementService.Business
         }
 
         /// <summary>
-        /// This is a hard delete with no ApplicationId filter. The entity returned is the value
+        /// This is a hard delete of the application's own row. The entity returned is the value
         /// read before the delete, or null if it was not visible to FindAsync. actorId is not used.
         /// </summary>
         public virtual async Task<WorkContentEntity> DeleteAsync(Guid applicationId, Guid workContentId, Guid actorId)
         {
             var exist = await FindAsync(applicationId, workContentId);
             // "DELETE table WHERE" is the T-SQL form without FROM.
-            var sql = @"DELETE " + WorkContentEntityTableName + " WHERE Id = @workContentId";
+            var sql = @"DELETE " + WorkContentEntityTableName + " WHERE Id = @workContentId AND ApplicationId = @applicationId";
             using (var conn = GetConnection(applicationId))
             {
-                await conn.ExecuteAsync(sql, new { workContentId });
+                await conn.ExecuteAsync(sql, new { workContentId, applicationId });
                 await InvalidCache(applicationId, workContentId);
                 return exist;
             }

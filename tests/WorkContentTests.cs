@@ -76,6 +76,20 @@ public class WorkContentTests
     }
 
     [Fact]
+    public async Task AVersionOfAnotherApplicationIsNeitherOverwrittenNorDeleted()
+    {
+        var (app, other) = (Guid.NewGuid(), Guid.NewGuid());
+        var saved = await Service.SaveAsync(app, Version(Guid.NewGuid(), "mine"), Guid.NewGuid());
+
+        var foreign = Version(saved.FkNodeId, "theirs");
+        foreign.Id = saved.Id;
+        await Assert.ThrowsAnyAsync<Exception>(() => Service.SaveAsync(other, foreign, Guid.NewGuid()));
+        Assert.Null(await Service.DeleteAsync(other, saved.Id, Guid.NewGuid()));
+
+        Assert.Equal("mine", (await Service.FindAsync(app, saved.Id, true)).Name);
+    }
+
+    [Fact]
     public async Task VersionsAreFilteredByTheirMetadata()
     {
         var app = Guid.NewGuid();
