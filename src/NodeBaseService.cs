@@ -41,9 +41,9 @@ namespace GALREVAN.FileManagementService.Business
         public virtual async Task<IEnumerable<NodeFullResponseModel>> ListNodesByOwnersAsync(Guid applicationId, NodeQueryModel? queryModel, RequestUser actor)
         {
             var res = new List<NodeFullResponseModel>();
-            // Owner items are listed only when no query is given; with a query the result is
-            // always empty.
-            if (queryModel is null)
+            // Owner items are listed when no type, Undefined or Folder is asked for; any other
+            // type gives an empty list.
+            if (queryModel?.NodeTypeObj is null or NodeTypeEnum.Undefined or NodeTypeEnum.Folder)
             {
                 var folders = await ListFoldersByOwnerAsync(applicationId, actor);
                 res = res.Union(await folders.SelectAsync(async x => await ConvertToNodeResponseModel(applicationId, x, actor, queryModel?.GetAncestor ?? false, queryModel?.CheckChildren ?? false))).ToList();
@@ -102,9 +102,9 @@ namespace GALREVAN.FileManagementService.Business
                 return node;
             }
 
-            // The file is looked up by the node id itself, so a file node whose file row uses a
-            // different id gets no metadata or URL here.
-            var fileEntity = await _fileRepository.FindAsync(applicationId, nodeId);
+            // The file is looked up by the node's RelatedFileId when set, else by the node id
+            // itself, matching how the node links to its file.
+            var fileEntity = await _fileRepository.FindAsync(applicationId, node?.RelatedFileId ?? nodeId);
             if (node is not null && fileEntity is not null)
             {
                 node.FileMetadataObject = fileEntity.FileMetadataObject;
@@ -117,7 +117,8 @@ namespace GALREVAN.FileManagementService.Business
                 // A file row without a node entry is still returned, built from the file alone.
                 return await ConvertFileToNodeBase(applicationId, fileEntity, actor, false, false);
             }
-            return null;
+            // A file node whose file row is missing is still returned, without file detail.
+            return node;
         }
 
         public virtual async Task<NodeFullResponseModel> PatchUpdateInfoAsync(Guid applicationId, Guid nodeId, NodeBasePatchUpdateRequestModel model, RequestUser actor)
@@ -126,6 +127,9 @@ namespace GALREVAN.FileManagementService.Business
             if (model.ParentId != null)
             {
                 if (exist.AllowToMove == false) throw new InvalidOperationException("NodeDoesNotAllowToMove");
+                // A move that also changes other fields needs modify rights for them too.
+                var moveOnly = new NodeBasePatchUpdateRequestModel { Id = model.Id, ParentId = model.ParentId, CreateWorkContentVersion = model.CreateWorkContentVersion };
+                if (exist.AllowToModify == false && JsonSerializer.Serialize(model) != JsonSerializer.Serialize(moveOnly)) throw new InvalidOperationException("NodeDoesNotAllowToModify");
                 if (model.ParentId.Value == exist.Id) throw new InvalidOperationException("NodeDoesNotAllowToMoveToCurrentNode");
                 // Moving a node under one of its own descendants would create a cycle, so the full
                 // descendant id list is checked before any change is written.
@@ -151,8 +155,7 @@ namespace GALREVAN.FileManagementService.Business
             }
             else
             {
-                // Modify rights are checked only when no parent is given; a request that both
-                // moves and edits other fields needs only move rights.
+                // Without a parent the request only edits fields, so it needs modify rights.
                 if (exist.AllowToModify == false) throw new InvalidOperationException("NodeDoesNotAllowToModify");
             }
 

@@ -157,9 +157,9 @@ public class NodeMngBaseService
             return null;
 
         var descendantIds = descendants.Select(x => x.Id);
-        // Descendants are narrowed to folders the actor may see. Descendant files are dropped
-        // because ListFoldersByUserAsync passes includeFile false.
-        var folders = await ListFoldersByUserAsync(applicationId, actor, descendantIds);
+        // Descendants are narrowed to folders the actor may see, all of them on one page.
+        // Descendant files are dropped because includeFile is false.
+        var folders = await ListNodesByUserAsync(applicationId, actor, descendantIds, false, new NodeQueryModel { PageSize = descendantIds.Count() });
         var userFolderIds = folders.Select(x => x.Id);
 
         // The repository order of the descendants is kept; only membership is taken from the
@@ -209,7 +209,7 @@ public class NodeMngBaseService
 
     protected virtual async Task<IEnumerable<NodeEntity>> ListNodesBySharedAsync(Guid applicationId, NodeQueryModel filterObject, RequestUser actor, bool listFolderOnly = true)
     {
-        filterObject.IncludeFile = listFolderOnly;
+        filterObject.IncludeFile = !listFolderOnly;
 
         var res = await GetNodesByUserAsync(applicationId, actor, filterObject);
 
@@ -355,7 +355,7 @@ public class NodeMngBaseService
             var fileEntity = await _fileRepository.FindAsync(applicationId, nodeEntity.RelatedFileId ?? nodeEntity.Id);
             if (fileEntity != null)
             {
-                nodeEntity.FileMetadataObject = fileEntity.FileMetadataObject;
+                res.FileMetadataObject = fileEntity.FileMetadataObject;
             }
         }
 

@@ -303,9 +303,9 @@ namespace GALREVAN.FileManagementService.Business
         {
             ValidateMetadataOfNodes([nodeEntity]);
             await FillNodeInfo(applicationId, nodeEntity, actor);
-            // The node's own CreatedByUserId takes precedence over the caller as the recorded
-            // actor, so a save can be attributed to the stored creator rather than the requester.
-            var actorId = nodeEntity.CreatedByUserId ?? actor.UserId;
+            // The caller is the recorded actor, as in the batch save, even when the node carries
+            // its creator's CreatedByUserId.
+            var actorId = actor.UserId;
 
             // Loaded before the interceptors run so they receive the stored state alongside the
             // incoming entity. This is null for a new node.

@@ -67,7 +67,8 @@ public class NodeBaseServiceTests
         var carol = Nodes.User("carol", "auditor");
 
         Assert.Equal(["Docs", "Drafts", "Private", "Shared"], Names(await Service.ListNodesByOwnersAsync(app, null, alice)));
-        Assert.Empty(await Service.ListNodesByOwnersAsync(app, new NodeQueryModel(), alice));
+        Assert.Equal(["Docs", "Drafts", "Private", "Shared"], Names(await Service.ListNodesByOwnersAsync(app, new NodeQueryModel { NodeTypeObj = NodeTypeEnum.Folder }, alice)));
+        Assert.Empty(await Service.ListNodesByOwnersAsync(app, new NodeQueryModel { NodeTypeObj = NodeTypeEnum.File }, alice));
         Assert.Equal(["Shared"], Names(await Service.LisNodesBySharedAsync(app, null, bob)));
         Assert.Equal(["Shared"], Names(await Service.LisNodesBySharedAsync(app, NodeTypeEnum.Folder, carol)));
         Assert.Empty(await Service.LisNodesBySharedAsync(app, NodeTypeEnum.File, bob));
@@ -94,6 +95,21 @@ public class NodeBaseServiceTests
     }
 
     [Fact]
+    public async Task FileNodeOfAnotherFileTakesThatFilesDetailAndIsStillFoundWhenTheFileIsGone()
+    {
+        var (app, alice, _, _, docs, _, _) = await Tree();
+        var file = await Nodes.File(_fixture, app, "plan.pdf", docs, alice);
+        var link = await Service.SaveAsync(app, new NodeEntity { NodeTypeObj = NodeTypeEnum.File, Name = "plan link", ParentId = docs, RelatedFileId = file.Id }, alice);
+
+        Assert.Equal(file.FileUrl, (await Service.FindAsync(app, link.Id, alice)).FileUrl);
+        Assert.Equal("plan.pdf", (await _fixture.Get<INodeService>().FindAsync(app, string.Empty, link.Id, false, false, true, alice)).FileMetadataObject.FileName);
+
+        await _fixture.Get<IFileRepository>().DeleteAsync(app, file.Id);
+        Assert.Equal("plan link", (await Service.FindAsync(app, link.Id, alice)).Name);
+        Assert.True((await Service.DeleteAsync(app, link.Id, alice)).IsDeleted);
+    }
+
+    [Fact]
     public async Task PatchIsRefusedIntoItselfOrADescendantOrWithoutTheRight()
     {
         var (app, alice, bob, shared, docs, drafts, _) = await Tree();
@@ -104,6 +120,10 @@ public class NodeBaseServiceTests
         Assert.Equal(INodeService.Message_NodeDoesNotAllowToMoveToChildNode, (await Refused(shared, new() { ParentId = drafts }, alice)).Message);
         Assert.Equal(INodeService.Message_DoesNotAllowToMove, (await Refused(drafts, new() { ParentId = shared }, bob)).Message);
         Assert.Equal(INodeService.Message_DoesNotAllowToModify, (await Refused(drafts, new() { Description = "mine now" }, bob)).Message);
+        var mover = Nodes.User("mover");
+        var loose = (await Service.SaveAsync(app, Nodes.Folder("Loose", null, Nodes.Entry(mover, AccessType.MoveAndInherit)), alice)).Id;
+        Assert.Equal(INodeService.Message_DoesNotAllowToModify, (await Refused(loose, new() { ParentId = shared, Description = "mine now" }, mover)).Message);
+        Assert.Equal(("Loose", shared), ((await Service.PatchUpdateInfoAsync(app, loose, new() { ParentId = shared }, mover)).Name, (await Service.FindAsync(app, loose, alice)).ParentId));
         Assert.Equal(("Drafts", docs), ((await Service.FindAsync(app, drafts, alice)).Name, (await Service.FindAsync(app, drafts, alice)).ParentId));
     }
 

@@ -114,13 +114,15 @@ public class NodeServiceTests
         var saved = await Service.SaveAsync(app, node, false, false, alice);
 
         var change = Nodes.Folder("Contract");
-        change.Id = saved.Id;
+        (change.Id, change.CreatedByUserId) = (saved.Id, saved.CreatedByUserId);
         change.Content = "signed";
-        var updated = await Service.SaveAsync(app, change, false, true, alice);
+        var bob = Nodes.User("bob");
+        var updated = await Service.SaveAsync(app, change, false, true, bob);
 
-        Assert.Equal("signed", updated.Content);
+        Assert.Equal(("signed", bob.UserId), (updated.Content, updated.LastModifiedByUserId));
         var versions = await _fixture.Get<IWorkContentService>().ListByNodeAsync(app, saved.Id, new WorkContentQueryModel());
         Assert.Equal(["first draft", "signed"], versions.Select(x => x.Content).Order());
+        Assert.All(versions, x => Assert.Equal(bob.UserId, x.LastModifiedByUserId));
     }
 
     [Fact]
@@ -136,6 +138,9 @@ public class NodeServiceTests
         Assert.False(seenByBob.AllowToDelete || seenByBob.AllowToMove);
         Assert.Equal(3, (await Service.FindAsync(app, string.Empty, team, false, true, false, alice)).Descendants.Count);
         await Assert.ThrowsAsync<FileNotFoundException>(() => Service.FindAsync(app, string.Empty, Guid.NewGuid(), true, true, false, bob));
+        var crowded = (await Service.SaveAsync(app, Nodes.Folder("Crowded"), false, false, alice)).Id;
+        await Service.SaveAsync(app, Enumerable.Range(0, 21).Select(i => Nodes.Folder($"F{i}", crowded)), false, alice);
+        Assert.Equal(21, (await Service.FindAsync(app, string.Empty, crowded, false, true, false, alice)).Descendants.Count);
 
         var withAncestors = await Service.FindAsync(app, q3, true);
         Assert.Equal(["Team", "Plans", "Q3"], withAncestors.Ancestors.Select(x => x.Name));
