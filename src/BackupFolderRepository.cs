@@ -11,6 +11,7 @@ using Microsoft.EntityFrameworkCore;
 using GALREVAN.FileManagementService.Business.Models;
 using GALREVAN.FileManagementService.DB;
 using GALREVAN.FileManagementService.Entities;
+using GALREVAN.Framework.Common.Exceptions;
 using GALREVAN.Framework.Common.Responses;
 using GALREVAN.Framework.DB;
 using GALREVAN.Framework.DB.Extensions;
@@ -170,7 +171,7 @@ namespace GALREVAN.FileManagementService.Business
             // Like CreateAsync, this copies every field the procedure does not accept from
             // folderInfo onto the stored row. Fields left null in folderInfo become null in the
             // database.
-            folderInfo = await this.UpdateInfoAsync(applicationId, folderInfo.Id, folderInfo);
+            folderInfo = await this.UpdateInfoAsync(applicationId, folderId, folderInfo);
 
             return folderInfo;
         }
@@ -197,7 +198,7 @@ namespace GALREVAN.FileManagementService.Business
                 // The procedure is expected to return the deleted folder as a row. When several
                 // rows come back, the last one wins. When none do, the caller gets an empty
                 // VirtualFolder with a default id, not null.
-                DbDataReader result = await command.ExecuteReaderAsync();
+                using DbDataReader result = await command.ExecuteReaderAsync();
                 if (result == null)
                     throw new ArgumentException("Cannot delete folder.");
 
@@ -336,7 +337,8 @@ namespace GALREVAN.FileManagementService.Business
 
         /// <summary>
         /// The ancestor list is entirely produced by the VirtualFolderListAncestors procedure,
-        /// including its order. Disposing the command does not dispose the reader.
+        /// including its order. Disposing the command does not dispose the reader, so it is
+        /// disposed on its own.
         /// </summary>
         public virtual async Task<IEnumerable<VirtualFolder>> GetAncestors(Guid applicationId, Guid folderId)
         {
@@ -348,7 +350,7 @@ namespace GALREVAN.FileManagementService.Business
                 command.Parameters.Add(new SqlParameter("@FolderId", folderId));
                 await this._dataContext.Database.OpenConnectionAsync();
 
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 // Reader columns are mapped onto VirtualFolder by MapToList, so the procedure's
                 // column names must match the entity's property names. The same rule applies to
                 // GetDescendents.
@@ -372,7 +374,7 @@ namespace GALREVAN.FileManagementService.Business
                 command.Parameters.Add(new SqlParameter("@FolderId", folderId));
                 await this._dataContext.Database.OpenConnectionAsync();
 
-                var reader = await command.ExecuteReaderAsync();
+                using var reader = await command.ExecuteReaderAsync();
                 var result = reader.MapToList<VirtualFolder>();
 
                 return result;
@@ -401,6 +403,10 @@ namespace GALREVAN.FileManagementService.Business
             Guid actorId)
         {
             var folderUpdated = await this.FindAsync(applicationId, folderId);
+            if (folderUpdated == null)
+            {
+                throw new NotFoundException("FolderNotFound");
+            }
             if (!string.IsNullOrWhiteSpace(folderInfo.Name))
             {
                 folderUpdated.Name = folderInfo.Name;
@@ -531,8 +537,10 @@ namespace GALREVAN.FileManagementService.Business
         {
             // This overwrites each listed field with the input value, including nulls. It expects
             // the row to exist already, because it is called only after a stored procedure has
-            // created or updated the row.
+            // created or updated the row; a copy tracked by an earlier FindAsync is reloaded, so
+            // the columns the procedure wrote are not saved back with their old values.
             var folderUpdated = await this.FindAsync(applicationId, folderId);
+            await this._dataContext.Entry(folderUpdated).ReloadAsync();
 
             folderUpdated.ApplicationId = applicationId;
             // The node type is always reset to a virtual folder, whatever the input carries.
@@ -566,7 +574,7 @@ namespace GALREVAN.FileManagementService.Business
             folderUpdated.RelatedObject2 = folder.RelatedObject2;
             folderUpdated.RelatedObject2Type = folder.RelatedObject2Type;
 
-            folderUpdated.ACL = folderUpdated.ACL;
+            folderUpdated.ACL = folder.ACL;
 
             this._dataContext.VirtualFolders.Update(folderUpdated);
 

@@ -90,7 +90,7 @@ namespace GALREVAN.FileManagementService.Business
                 oldInfo.RelatedObject2 = folder.RelatedObject2;
                 oldInfo.RelatedObject2Type = folder.RelatedObject2Type;
 
-                oldInfo.ACL = oldInfo.ACL;
+                oldInfo.ACL = folder.ACL;
                 oldInfo.LastModifiedByUserId = actorId;
                 oldInfo.LastModifiedOnDate = DateTime.Now;
 
@@ -112,10 +112,9 @@ namespace GALREVAN.FileManagementService.Business
             // new or moved row.
             await this.ReorderRoles(applicationId);
             this.InvalidCache(applicationId);
-            // When an existing folder is updated, the tracked oldInfo is written, but the caller's
-            // object is returned. That object's created fields and ACL are the ones the caller
-            // passed in.
-            return folder;
+            // When an existing folder is updated, the tracked oldInfo is written and returned, so
+            // the caller gets the stored created fields.
+            return oldInfo ?? folder;
         }
 
 
@@ -131,9 +130,10 @@ namespace GALREVAN.FileManagementService.Business
 
             foreach (var folder in folders)
             {
-                // Each folder must already exist in this application. A null result makes the
-                // first property access below throw.
+                // Each folder must already exist in this application; a missing one is not found.
                 var oldInfo = await this.FindAsync(applicationId, folder.Id);
+                if (oldInfo == null)
+                    throw new NotFoundException("FolderNotFound");
                 // Patch rule: a blank string or a null nullable value means "leave unchanged".
                 // Because of this, a field cannot be cleared through this method.
                 if (!string.IsNullOrWhiteSpace(folder.Name))
@@ -446,13 +446,12 @@ namespace GALREVAN.FileManagementService.Business
                 var predict = PredicateBuilder.False<VirtualFolder>();
                 foreach (string textSearch in query.ListTextSearch)
                 {
-                    predict = predict.Or(x => x.Name == null
-                                                || x.Name.ToLower().Contains(query.FullTextSearch.ToLower())
-                                                || x.Description.ToLower().Contains(query.FullTextSearch.ToLower()));
+                    predict = predict.Or(x => x.Name != null && x.Name.ToLower().Contains(textSearch.ToLower())
+                                                || x.Description != null && x.Description.ToLower().Contains(textSearch.ToLower()));
                 }
 
                 //condition group OR for fulltxt search
-                exp.And(predict);
+                exp = exp.And(predict);
             }
 
             if (!string.IsNullOrEmpty(query.FullTextSearch))
@@ -462,6 +461,16 @@ namespace GALREVAN.FileManagementService.Business
                 exp = exp.And(x => x.Name != null && x.Name.ToLower().Contains(query.FullTextSearch.ToLower())
                 || x.Description != null && x.Description.ToLower().Contains(query.FullTextSearch.ToLower())
                 );
+            }
+
+            if (query.RelatedObjectId.HasValue)
+            {
+                // One id is matched against the folder's own ObjectId and all its Related* links.
+                var objId = query.RelatedObjectId.Value;
+                exp = exp.And(x => x.ObjectId == objId || x.RelatedBaseCategory == objId || x.RelatedFondId == objId ||
+                x.RelatedArchiveTypeId == objId || x.RelatedRecordCollectionId == objId || x.RelatedRecordId == objId ||
+                x.RelatedProjectId == objId || x.RelatedTaskId == objId || x.RelatedRespartnerId == objId ||
+                x.RelatedObject1 == objId || x.RelatedObject2 == objId);
             }
 
             return exp.Compile();

@@ -179,8 +179,9 @@ namespace GALREVAN.FileManagementService.Business
             var foldersBySharedForMeEditable = await ListEditableFoldersBySharedAsync(applicationId, actor);
             
             // Owned and editable shared folders are joined with Union, so a folder that is both
-            // owned and shared appears once when the two lists hold equal entries.
-            return foldersByOwner.ToList().Union(foldersBySharedForMeEditable.ToList());
+            // owned and shared appears once when the two lists hold equal entries, and then
+            // expanded with their descendants like the other *Descendents methods.
+            return await GetDescendentsByFoldersAsync(applicationId, foldersByOwner.ToList().Union(foldersBySharedForMeEditable.ToList()));
         }
 
         /// <summary>

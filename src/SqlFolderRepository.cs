@@ -64,7 +64,7 @@ namespace GALREVAN.FileManagementService.Business
                 folder.ApplicationId = applicationId;
                 if (p != null)
                 {
-                    p.ParentId = folder.ParentId;
+                    var oldParentId = p.ParentId;
                     p.ApplicationId = applicationId;
                     p.NodeTypeObj = NodeTypeEnum.Folder;
                     p.Status = folder.Status;
@@ -75,7 +75,7 @@ namespace GALREVAN.FileManagementService.Business
                     p.ImageUrl = folder.ImageUrl;
                     p.MappedId = folder.MappedId;
                     p.MappedPath = folder.MappedPath;
-                    if (folder.ParentId.HasValue && folder.ParentId != p.ParentId)
+                    if (folder.ParentId.HasValue && folder.ParentId != oldParentId)
                     {
                         p.ParentId = folder.ParentId;
                         reorder = true;
@@ -364,6 +364,7 @@ namespace GALREVAN.FileManagementService.Business
             }
 
             await this._dbContext.SaveChangesAsync();
+            this.InvalidCache(applicationId);
 
             if (reorder)
             {
@@ -668,9 +669,9 @@ namespace GALREVAN.FileManagementService.Business
 
                 foreach (var item in query.ListTextSearch)
                 {
-                    or = or.Or(x => x.Name == null || x.Name.ToLower().Contains(query.FullTextSearch.ToLower()) || x.Description.ToLower().Contains(query.FullTextSearch.ToLower()));
+                    or = or.Or(x => (x.Name != null && x.Name.ToLower().Contains(item.ToLower())) || (x.Description != null && x.Description.ToLower().Contains(item.ToLower())));
                 }
-                predicated.And(or);
+                predicated = predicated.And(or);
             }
 
             // The match is case-insensitive through ToLower on both sides. Null Name or
