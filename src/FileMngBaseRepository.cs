@@ -141,11 +141,10 @@ public class FileMngBaseRepository<T> : IRepository<T> where T : IAggregateRoot
         };
         for (int i = 0; i < keywords.Count(); i++)
         {
-            var parameterKey = $"@ListTextSearch{i}";
+            // Keys are numbered by the parameters already held, so the full-text search and the
+            // list search each bind their own keywords.
+            var parameterKey = $"@ListTextSearch{conditionParameters.Count}";
             condition = condition + " OR" + searchableFields.BuildContainsQueryString(parameterKey);
-            // Both search calls number keys from zero, so when FullTextSearch and ListTextSearch
-            // are both set, TryAdd keeps the full-text value and the list search reuses it for
-            // @ListTextSearch0.
             conditionParameters.TryAdd(parameterKey, keywords.ElementAt(i));
         }
         // Each keyword adds a leading " OR", so the first three characters are cut off; with no

@@ -95,11 +95,11 @@ namespace GALREVAN.FileManagementService.Business
 
         /// <summary>
         /// The result is the parent chain with the item's value appended. Blank segments are
-        /// dropped and a repeated segment is kept only once, so "a/b" plus "b" gives "a/b".
+        /// dropped and a segment that repeats an ancestor's stays, so "a/b" plus "b" gives "a/b/b".
         /// </summary>
         private static string ReplaceChildPath(string currentPath, string currentName, string parentPath, string parentName)
         {
-            IEnumerable<string> datas = (parentPath + "/" + currentName).Split("/").Where(x => !string.IsNullOrWhiteSpace(x)).Distinct();
+            IEnumerable<string> datas = (parentPath + "/" + currentName).Split("/").Where(x => !string.IsNullOrWhiteSpace(x));
             return string.Join("/", datas);
         }
     }

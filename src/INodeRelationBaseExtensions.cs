@@ -30,8 +30,7 @@ namespace GALREVAN.FileManagementService.Business
             if (fileInfo.RelatedObjectIdList == null || (fileInfo.RelatedObjectIdList.Count == 0))
             {
                 // An empty list is also replaced, so a list the caller passes in is never appended
-                // to. A list that already holds ids is kept and extended, and running this twice
-                // adds the same ids again.
+                // to. A list that already holds ids is kept and extended, each id kept once.
                 fileInfo.RelatedObjectIdList = new List<string>();
             }
 
@@ -147,14 +146,16 @@ namespace GALREVAN.FileManagementService.Business
                 fileRelatedObjectType = fileInfo.RelatedObject2Type;
                 fileInfo.RelatedObjectIdList.Add(fileInfo.RelatedObject2.ToString());
             }
+            // The owner's id, added above and again by its slot, is kept once.
+            fileInfo.RelatedObjectIdList = fileInfo.RelatedObjectIdList.Distinct().ToList();
             // With no ids collected, ObjectId and ObjectType are left exactly as they came in.
             if (fileInfo.RelatedObjectIdList.Count > 0)
             {
                 if (!fileInfo.ObjectId.HasValue)
                 {
-                    // ObjectId comes from the first id in the list, so the order of the adds above
-                    // decides which related object becomes the owner.
-                    fileInfo.ObjectId = Guid.Parse(fileInfo.RelatedObjectIdList.First());
+                    // ObjectId comes from the last id in the list, the slot whose type was kept
+                    // above, so ObjectId and ObjectType name the same related object.
+                    fileInfo.ObjectId = Guid.Parse(fileInfo.RelatedObjectIdList.Last());
                 }
                 if (string.IsNullOrEmpty(fileInfo.ObjectType))
                 {

@@ -19,8 +19,7 @@ namespace GALREVAN.FileManagementService.Business
         /// </summary>
         public static void FillRelationInfo(this INodeRelationBase nodeInfo)
         {
-            // An existing non-empty list is kept and appended to, so repeated calls add the same
-            // ids again.
+            // An existing non-empty list is kept and appended to; each id is kept once below.
             if (nodeInfo.RelatedObjectIdList == null || nodeInfo.RelatedObjectIdList.Count == 0)
             {
                 nodeInfo.RelatedObjectIdList = new List<string>();
@@ -73,8 +72,8 @@ namespace GALREVAN.FileManagementService.Business
 
             }
 
-            // When ObjectId also filled a typed field above, its id is added twice, once here and
-            // once in the checks below.
+            // When ObjectId also filled a typed field above, the checks below add its id again;
+            // the list is made distinct after them.
             if (nodeInfo.ObjectId is not null)
             {
                 nodeInfo.RelatedObjectIdList.Add(nodeInfo.ObjectId.ToString());
@@ -145,14 +144,15 @@ namespace GALREVAN.FileManagementService.Business
             }
 
             // Fill Info
+            nodeInfo.RelatedObjectIdList = nodeInfo.RelatedObjectIdList.Distinct().ToList();
 
             if (nodeInfo.RelatedObjectIdList.Count > 0)
             {
-                // The first entry is ObjectId whenever ObjectId is set, so only the first related
-                // id is parsed here and it must be a Guid string.
+                // Without ObjectId the last related id is taken, the one whose slot set objectType
+                // above, so ObjectId and ObjectType name the same object; it must be a Guid string.
                 if (nodeInfo.ObjectId is null)
                 {
-                    nodeInfo.ObjectId = System.Guid.Parse(nodeInfo.RelatedObjectIdList.First());
+                    nodeInfo.ObjectId = System.Guid.Parse(nodeInfo.RelatedObjectIdList.Last());
                 }
                 // An existing ObjectType is never overwritten.
                 if (String.IsNullOrEmpty(nodeInfo.ObjectType))

@@ -836,9 +836,12 @@ WHERE
                 for (int i = 0; i < relatedRoles.Count(); i++)
                 {
                     // The last argument false is passed to the helper as given; [3..] below takes
-                    // it that every piece starts with a three-character OR prefix.
-                    res += GALREVAN.Framework.DB.Extensions.DapperDbContextExtensions.BuildContainsQueryString(new string[] { nameof(NodeEntity.RelatedRoleCode) }, "@RelatedRoles" + i, false);
-                    conditionParameters.TryAdd("@RelatedRoles" + i, relatedRoles.ElementAt(i));
+                    // it that every piece starts with a three-character OR prefix. Keys are
+                    // numbered by the parameters already held, so the related-role filter and the
+                    // view or editable roles each bind their own values.
+                    var parameterKey = "@RelatedRoles" + conditionParameters.Count;
+                    res += GALREVAN.Framework.DB.Extensions.DapperDbContextExtensions.BuildContainsQueryString(new string[] { nameof(NodeEntity.RelatedRoleCode) }, parameterKey, false);
+                    conditionParameters.TryAdd(parameterKey, relatedRoles.ElementAt(i));
                 }
 
                 if (!string.IsNullOrEmpty(res))
@@ -1013,9 +1016,9 @@ WHERE
                     impcodes += $",@ObjectIds{i}";
                     conditionParameters.TryAdd($"@ObjectIds{i}", relationQuery.ObjectIds.ElementAt(i));
                 }
-                // Each filter starts with "AND", and [3..] at the end drops the first one; all
+                // Each filter starts with " AND", and [4..] at the end drops the first one; all
                 // given filters have to hold on the same related object.
-                relatedObjsCondition = "AND [ObjectId] IN (" + impcodes[1..] + ")";
+                relatedObjsCondition = " AND [ObjectId] IN (" + impcodes[1..] + ")";
             }
             if (relationQuery.ObjectTypes != null && relationQuery.ObjectTypes.Any())
             {
@@ -1084,7 +1087,7 @@ ISJSON([{nameof(NodeEntity.RelatedObjsJson)}]) = 1 AND
         ObjectKeyword nvarchar(4000) '$.ObjectKeyword',
         ObjectContent nvarchar(4000) '$.ObjectContent'
     ) AS RelatedObjs
-    WHERE {relatedObjsCondition[3..]}
+    WHERE {relatedObjsCondition[4..]}
 ) > 0
 ";
         }
@@ -1238,12 +1241,11 @@ ISJSON([{nameof(NodeEntity.RelatedObjsJson)}]) = 1 AND
             var nodeEntities = await res.ReadAsync<NodeEntity>(true);
             var metaDataEntities = await res.ReadAsync<MetadataEntity>(true);
             var aclItemEntities = await res.ReadAsync<ACLItemEntity>(true);
-            // With several application ids, each pass overwrites MetadataObj, MetadataContentObj
-            // and ACLObject, so the last application id in the list decides what every node ends
-            // up holding.
+            // With several application ids, each pass builds MetadataObj, MetadataContentObj and
+            // ACLObject only for the nodes of its own application.
             foreach (var applicationId in applicationIds)
             {
-                foreach (var node in nodeEntities)
+                foreach (var node in nodeEntities.Where(x => x.ApplicationId == applicationId))
                 {
                     //only build metadata content
                     node.MetadataContentObj = await MetadataFactory.Create(applicationId, node.MetaContentType, metaDataEntities.Where(x => x.ApplicationId == applicationId && x.NodeId == node.Id && x.IsMetadataContent));

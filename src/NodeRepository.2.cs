@@ -214,24 +214,27 @@ namespace GALREVAN.FileManagementService.Business
             bool refreshCache,
             Guid actorId)
         {
-            // These flags are declared outside the loop and never reset, so after one entry sets
-            // them, every later entry in the batch also enqueues the matching background job.
+            // These flags are declared outside the loop and reset for each entry, so only an entry
+            // that moves, is renamed or changes its ACL enqueues the matching background job.
             var reorder = false;
             var updateChildrenACL = false;
 
             var updated = new List<NodeEntity>();
+            var jobs = new List<Func<string>>();
 
             foreach (var node in nodes)
             {
+                reorder = false;
+                updateChildrenACL = false;
                 // A node that neither lookup finds is inserted through SaveAsync, which commits on
-                // its own, and is left out of the returned list.
+                // its own, and is added to the returned list.
                 var exist = await FindAsync(applicationId, node.Id);
                 if (exist == null)
                     exist = await FindAsync(applicationId, node.Id, true);
                 if (exist == null)
                 {
                     //Add
-                    await SaveAsync(applicationId, new[] { node }, loopUpdateCompletePath, refreshCache, actorId);
+                    updated.AddRange(await SaveAsync(applicationId, new[] { node }, loopUpdateCompletePath, refreshCache, actorId));
                     continue;
                 }
 
@@ -361,21 +364,22 @@ namespace GALREVAN.FileManagementService.Business
                 if (updateChildrenACL && loopUpdateChildrenACL)
                 {
                     //Repackage ACL
-                    BackgroundJob.Enqueue(() =>
-                        UpdateChildrenACLJob(applicationId, exist.Id, exist.ACLObject, actorId));
+                    jobs.Add(() => BackgroundJob.Enqueue(() =>
+                        UpdateChildrenACLJob(applicationId, exist.Id, exist.ACLObject, actorId)));
                 }
 
                 // Recursive update children
                 if (reorder && loopUpdateCompletePath)
                 {
-                    BackgroundJob.Enqueue(() =>
-                        UpdateChildrenCompletePathJob(applicationId, exist, actorId));
+                    jobs.Add(() => BackgroundJob.Enqueue(() =>
+                        UpdateChildrenCompletePathJob(applicationId, exist, actorId)));
                 }
             }
 
-            // Updates from the whole batch commit together here, after their jobs are already
-            // queued.
+            // Updates from the whole batch commit together here, and their jobs are queued only
+            // once the commit succeeded.
             await _dbContext.SaveChangesAsync();
+            jobs.ForEach(job => job());
 
             if (refreshCache)
                 InvalidCache(applicationId);

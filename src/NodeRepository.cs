@@ -142,11 +142,14 @@ namespace GALREVAN.FileManagementService.Business
                 {
                     var parentIds = queryResult.Select(x => x.Id);
                     // This is the same top-level-only filter as GetAllAsync, so totals match its
-                    // pages when no parent is given. Unlike GetAllAsync, there is no branch here
-                    // that narrows the count to a given ParentId.
+                    // pages when no parent is given.
                     queryResult = queryResult.Where(x => x.ParentId == null || x.ParentId == Guid.Empty || !parentIds.Contains((Guid)x.ParentId));
                 }
-                
+                else if (query.ParentId != null && query.ParentId.HasValue && query.ParentId != Guid.Empty)
+                {
+                    // As in GetAllAsync, with a parent given only its direct children are counted.
+                    queryResult = queryResult.Where(x => x.ParentId != null && x.ParentId == query.ParentId.Value);
+                }
             }
             return queryResult
                 .Count();

@@ -61,6 +61,10 @@ WHERE
     [{nameof(NodeEntity.Code)}]=@code AND 
     [{nameof(NodeBase.IsDeleted)}]=0";
 
+            // The metadata and ACL selects filter on @nodeId, which is taken here from the node
+            // found by its code.
+            sql += $@"
+DECLARE @nodeId uniqueidentifier = (SELECT TOP (1) [{nameof(NodeEntity.Id)}] FROM {NodeEntityTableName} WHERE [{nameof(NodeEntity.ApplicationId)}] = @applicationId AND [{nameof(NodeEntity.Code)}]=@code AND [{nameof(NodeBase.IsDeleted)}]=0)";
             sql += BuildQueryMetadataAndAcl();
             var connection = _dbContext.Database.GetDbConnection();
             connection.OpenConnectionIfNeeded();

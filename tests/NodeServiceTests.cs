@@ -102,6 +102,9 @@ public class NodeServiceTests
         batch.Id = Guid.NewGuid();
         var saved = (await Service.SaveAsync(app, [batch, Nodes.Folder("Inside", batch.Id)], false, alice)).ToList();
         Assert.Equal(["Batch", "Batch/Inside"], saved.Select(x => x.CompleteName));
+
+        var namesake = await Service.SaveAsync(app, Nodes.Folder("Projects", projects.Id), false, false, alice);
+        Assert.Equal(("Projects/Projects", "projects/projects"), (namesake.CompleteName, namesake.CompleteCode));
     }
 
     [Fact]
@@ -257,6 +260,7 @@ public class NodeServiceTests
         Assert.Equal(["draft", "urgent"], (await Service.ListLabelsByUserAsync(app, bob, true)).Select(x => x.ObjectCode).Order());
         Assert.Equal(["urgent"], (await Service.ListLabelsByUserFoldersAsync(app, "folder-map", bob)).Select(x => x.ObjectCode));
         Assert.Equal(["urgent"], (await Service.FindAsync(app, plans)).LabelsObjs.Select(x => x.ObjectCode));
+        Assert.Empty((await Service.GetNodesByUserAsync(app, Nodes.User("carol", "clerk"), new NodeQueryModel { RelatedRoles = ["auditor"] })).Content);
     }
 
     [Fact]
@@ -277,6 +281,7 @@ public class NodeServiceTests
         Assert.Equal(("board budget", "Approved the budget.", true, "March meeting"), (stored.Keywords, stored.Content, stored.IsSearchable, stored.Description));
         Assert.True((await Service.FindAsync(app, other)).IsSearchable);
         Assert.Equal(["Minutes"], Names(await Service.ListAllAsync(app, new NodeQueryModel { FullTextSearch = "March" })));
+        Assert.Equal(["Agenda"], Names(await Service.ListAllAsync(app, new NodeQueryModel { FullTextSearch = "a", ListTextSearch = ["agenda"] })));
     }
 
     [Fact]
@@ -315,6 +320,14 @@ public class NodeServiceTests
         Assert.Equal(["Bridge works"], Names(await Service.ListFoldersByRelatedObjectId(app, project)));
         Assert.Empty(await Service.ListFoldersByRelatedObjectId(app, Guid.NewGuid()));
         await Assert.ThrowsAsync<ArgumentException>(() => Service.SetRelatedFolder(app, INodeBaseService.ObjectTypeTask, project, Guid.NewGuid(), alice.UserId));
+
+        var (fond, archiveType) = (Guid.NewGuid(), Guid.NewGuid());
+        var filed = Nodes.Folder("Filed");
+        (filed.RelatedFondId, filed.RelatedArchiveTypeId) = (fond, archiveType);
+        filed.RelatedObjsJson = $"[{{\"ObjectId\":\"{project}\",\"ObjectType\":\"contract\"}}]";
+        var stored = await Service.SaveAsync(app, filed, false, false, alice);
+        Assert.Equal((archiveType, INodeRelationBaseExtensions.ObjectTypeArchiveType), (stored.ObjectId.Value, stored.ObjectType));
+        Assert.Equal(["Filed"], Names(await Service.ListAllAsync(app, new NodeQueryModel { RelationQuery = new RelationQueryModel { ObjectTypes = ["contract"] } })));
     }
 
     [Fact]

@@ -93,7 +93,7 @@ public class PathAndRelationFillerTests
             fill(typed);
             Assert.Equal(id, Slot(typed, slot));
             Assert.All(RelatedSlots.Where(x => x != slot), x => Assert.Null(Slot(typed, x)));
-            Assert.Equal([id.ToString()], typed.RelatedObjectIdList.Distinct());
+            Assert.Equal([id.ToString()], typed.RelatedObjectIdList);
             Assert.Equal(type, typed.ObjectType);
 
             var bySlot = new NodeEntity();
