@@ -54,14 +54,15 @@ namespace GALREVAN.FileManagementService.Business
                     continue;
                 }
                 var nameParam = $"@GroupCheck_{i}";
-                // With AND every filter must match, so the count must reach the number of filters,
-                // e.g. 3 filters need at least 3 matching rows; otherwise one matching row is
-                // enough.
-                var valueParam = (metadataQueries[i].LinkCombineOperators == "AND") ? metadataQueries[i].Filters.Count.ToString() : "1";
+                // With AND (in any case) every filter with compares must match, so the count must
+                // reach the number of those filters, e.g. 3 filters need at least 3 matching rows;
+                // otherwise one matching row is enough.
+                var valueParam = (ToSqlCombineOperator(metadataQueries[i].LinkCombineOperators) == "AND") ? metadataQueries[i].Filters.Count(x => x.Compare?.Count > 0).ToString() : "1";
                 conditionParameters.Add(nameParam, valueParam);
                 // The operator joining group i to the previous group is taken from the previous
-                // group's CombineOperators; an unrecognised value yields an empty operator.
-                var combineOperator = (i == 0) ? string.Empty : ToSqlCombineOperator(metadataQueries[i - 1].CombineOperators);
+                // group's CombineOperators; an unrecognised value yields OR. The first group added
+                // has none.
+                var combineOperator = (querystring == string.Empty) ? string.Empty : ToSqlCombineOperator(metadataQueries[i - 1].CombineOperators);
 
                 // Each group becomes a correlated subquery counting matching metadata rows for the
                 // outer record aliased by PrefixTable; the caller must supply @ApplicationIds and
@@ -143,7 +144,7 @@ namespace GALREVAN.FileManagementService.Business
             }
 
             // Each compare fragment starts with the filter's combine operator, so that operator is
-            // dropped from the first; e.g. "AND  (x)" loses "AND", and without an operator nothing.
+            // dropped from the first; e.g. "AND  (x)" loses "AND", and without an operator "OR".
             return queryString[ToSqlCombineOperator(metadataFilter.LinkCombineOperators).Length..queryString.Length];
         }
 
@@ -217,8 +218,8 @@ namespace GALREVAN.FileManagementService.Business
         /// <param name="combineOperator">Combine operator from the query</param>
         private static string ToSqlCombineOperator(string combineOperator)
         {
-            // Only AND or OR can reach the SQL text; any other value, including null, becomes an
-            // empty string.
+            // Only AND or OR can reach the SQL text; any other value, including null, becomes OR,
+            // as a group whose link operator is not AND needs one matching row.
             switch (combineOperator?.Trim().ToUpper())
             {
                 case "AND":
@@ -226,7 +227,7 @@ namespace GALREVAN.FileManagementService.Business
                 case "OR":
                     return "OR";
                 default:
-                    return string.Empty;
+                    return "OR";
             }
         }
 

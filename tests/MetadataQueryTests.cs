@@ -78,7 +78,7 @@ public class MetadataQueryTests
         Assert.Equal(["@GroupCheck_0", "@GroupCheck_1", "@GroupCheck_3"], parameters.Keys.Where(x => x.StartsWith("@GroupCheck")));
         Assert.Contains("[StringValue] = @FieldValues_0_0_0", sql);
         Assert.DoesNotContain("DROP", sql);
-        Assert.Contains(">= @GroupCheck_0) ((SELECT", sql);
+        Assert.Contains(">= @GroupCheck_0) OR ((SELECT", sql);
 
         Assert.Equal(string.Empty, new List<MetadataFilterQuery> { new() { Filters = [] } }.BuildMetadataQuery<NodeEntity>(parameters));
     }

@@ -170,6 +170,24 @@ public class MetadataServiceTests
     }
 
     [Fact]
+    public async Task GroupsSkipEmptyOnesJoinWithoutAnOperatorAndCountOnlyFiltersWithCompares()
+    {
+        var app = Guid.NewGuid();
+        Guid a = await NodeAsync(app, "A"), b = await NodeAsync(app, "B"), c = await NodeAsync(app, "C");
+        await Service.AddAsync(app, a, [Text("Color", "blue"), Text("Size", "3")], _actor);
+        await Service.AddAsync(app, b, Text("Color", "red"), _actor);
+        await Service.AddAsync(app, c, [Text("Color", "blue"), Text("Size", "4")], _actor);
+        static MetadataFilterObject Is(string field, string value) => new() { FieldName = field, Compare = [new() { FieldOperator = "EQ", DataType = "TEXT", FieldValues = value }] };
+        // An empty first group, a lower-case "and" group with a filter without compares and no operator to the next group.
+        var query = new MetadataQuery
+        {
+            MetaDataQueries = [new() { Filters = [] }, new() { LinkCombineOperators = "and", Filters = [Is("Color", "blue"), Is("Size", "3"), new() { FieldName = "Shape", Compare = [] }] }, new() { Filters = [Is("Color", "red")] }],
+        };
+
+        Assert.Equal(new[] { a, b }.Order(), (await Service.ListNodeIdsAsync(app, query)).Order());
+    }
+
+    [Fact]
     public async Task SavingInvalidatesTheCachedNode()
     {
         var app = Guid.NewGuid();

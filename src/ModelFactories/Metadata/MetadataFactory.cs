@@ -322,9 +322,9 @@ namespace GALREVAN.FileManagementService.Business.ModelFactories.Metadata
         }
 
         /// <summary>
-        /// Turns a typed value back into text. Date uses the round-trip "o" format with invariant
-        /// culture so it parses the same way later. Boolean, email, url and unknown return the
-        /// original StringValue.
+        /// Turns a typed value back into text. Date uses the round-trip "o" format, and date and
+        /// number the invariant culture, so they parse the same way later. Boolean, email, url and
+        /// unknown return the original StringValue.
         /// </summary>
         public virtual string GetFieldValues(MetadataEntity metadataEntity)
         {
@@ -333,7 +333,7 @@ namespace GALREVAN.FileManagementService.Business.ModelFactories.Metadata
                 
                 case MetafieldTypeEnum.Decimal:
                     // An empty string comes back when the typed value is missing, never null.
-                    return metadataEntity.DoubleValue?.ToString() ?? string.Empty;
+                    return metadataEntity.DoubleValue?.ToString(CultureInfo.InvariantCulture) ?? string.Empty;
                 case MetafieldTypeEnum.Lookup:
                     return metadataEntity.GuidValue?.ToString() ?? string.Empty;
                 case MetafieldTypeEnum.DateTime:
