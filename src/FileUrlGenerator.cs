@@ -57,11 +57,11 @@ public class FileUrlGenerator : IFileUrlGenerator
     public virtual async Task<string> GenerateUrl(HttpRequest request,
         Guid applicationId, FileEntity fileEntity, Guid? userId, DateTime? expiredTime, bool getOriginUrl)
     {
-        // Unlike the overload above, a published file returns AbsoluteUri as is, which can be null
-        // or empty when only a path was stored.
+        // As in the overload above, a published file returns its stored absolute address, or one
+        // built from the storage path when only a path was stored.
         if (fileEntity.IsPublish.HasValue && fileEntity.IsPublish.Value == true)
         {
-            return fileEntity.FileMetadataObject.AbsoluteUri;
+            return !string.IsNullOrEmpty(fileEntity.FileMetadataObject.AbsoluteUri) ? fileEntity.FileMetadataObject.AbsoluteUri : GenerateUrlByPath(request, fileEntity.FileMetadataObject.FilePath);
         }
 
         // The default expiry uses local time; a token built at 10:00 expires at 10:15 unless
