@@ -86,9 +86,10 @@ public class ObjectRelationRepository : IObjectRelationRepository
         var updated = new List<ObjectRelationEntity>();
         foreach (var relation in objectRelationEntities)
         {
-            // Looks only in the database, so two incoming items with the same PrimaryId and
-            // ObjectId both count as new and are both added.
-            var existing = await _dbContext.ObjectRelations.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.PrimaryId == relation.PrimaryId && x.ObjectId == relation.ObjectId);
+            // Looks among the links this save already added, then in the database, so a later
+            // incoming item with the same PrimaryId and ObjectId updates the earlier one.
+            var existing = _dbContext.ObjectRelations.Local.FirstOrDefault(x => x.ApplicationId == applicationId && x.PrimaryId == relation.PrimaryId && x.ObjectId == relation.ObjectId)
+                ?? await _dbContext.ObjectRelations.FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.PrimaryId == relation.PrimaryId && x.ObjectId == relation.ObjectId);
             if (existing == null)
             {
                 relation.ApplicationId = applicationId;
@@ -115,7 +116,7 @@ public class ObjectRelationRepository : IObjectRelationRepository
                 existing.ObjectCode = relation.ObjectCode;
                 existing.RelatedObjsJson = relation.RelatedObjsJson;
                 existing.UpdateTracking(actorId);
-                _dbContext.ObjectRelations.Update(existing);
+                if (_dbContext.Entry(existing).State != EntityState.Added) _dbContext.ObjectRelations.Update(existing);
                 updated.Add(existing);
             }
         }
