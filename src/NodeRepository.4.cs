@@ -1,6 +1,0 @@
-namespace GALREVAN.FileManagementService.Business
-{
-    public partial class NodeRepository : INodeRepository, IFolderRepository
-    {
-    }
-}
