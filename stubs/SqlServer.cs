@@ -118,17 +118,17 @@ namespace SqlServerStandIn
             var proc = CreateProc.Match(Mask(sql));
             if (proc.Success)
             {
-                // Rule 7: store the procedure in the database file instead of running it.
+                // Store the procedure in the database file instead of running it.
                 var parameters = string.Join(",", Param.Matches(Mask(Text(sql, proc.Groups[2]))).Select(m => m.Value));
                 return $"{ProcTable};\nINSERT OR REPLACE INTO __Procedures (Name, Parameters, Body) VALUES " +
                        $"({Quote(Text(sql, proc.Groups[1]))}, {Quote(parameters)}, {Quote(Text(sql, proc.Groups[3]))})";
             }
 
-            // Rule 3: N'..' -> '..', and + beside a string literal -> ||.
+            // N'..' -> '..', and + beside a string literal -> ||.
             sql = Edit(sql, NPrefix, _ => "");
             sql = Edit(sql, PlusAfterLiteral, m => Text(sql, m.Groups[1]) + "||");
             sql = Edit(sql, PlusBeforeLiteral, m => "||" + Text(sql, m.Groups[1]));
-            // Rule 10 for literals: '<guid>' (WorkContentRepository writes them lowercase) -> uppercase.
+            // Guid literals: '<guid>' (WorkContentRepository writes them lowercase) -> uppercase.
             sql = Edit(sql, GuidLiteral, m => Guid.TryParseExact(sql.Substring(m.Index + 1, 36), "D", out var g) ? $"'{GuidText(g)}'" : sql.Substring(m.Index, m.Length));
             sql = SeparateStatements(sql);
 
@@ -149,7 +149,7 @@ namespace SqlServerStandIn
                 return "";
             }
 
-            // Rule 1: SELECT TOP (n) ... -> SELECT ... LIMIT n.
+            // SELECT TOP (n) ... -> SELECT ... LIMIT n.
             var top = Top.Match(Mask(s));
             if (top.Success)
             {
@@ -157,12 +157,12 @@ namespace SqlServerStandIn
                 s = s[..top.Groups[1].Index] + rest.TrimEnd() + " LIMIT " + top.Groups[2].Value + rest[rest.TrimEnd().Length..];
             }
 
-            // Rule 2: OFFSET x ROWS FETCH NEXT y ROWS ONLY -> LIMIT y OFFSET x.
+            // OFFSET x ROWS FETCH NEXT y ROWS ONLY -> LIMIT y OFFSET x.
             s = Edit(s, OffsetFetch, m => $"LIMIT {Text(s, m.Groups[2])} OFFSET {Text(s, m.Groups[1])}");
-            // Rule 4: ISJSON -> json_valid, OPENJSON ... WITH (...) AS alias -> a json_each subquery.
+            // ISJSON -> json_valid, OPENJSON ... WITH (...) AS alias -> a json_each subquery.
             s = Edit(s, IsJson, _ => "json_valid(");
             s = ReplaceOpenJson(s);
-            // Rule 5: MERGE ... -> INSERT ... ON CONFLICT DO UPDATE.
+            // MERGE ... -> INSERT ... ON CONFLICT DO UPDATE.
             var merge = Merge.Match(Mask(s));
             if (merge.Success)
             {
@@ -170,19 +170,19 @@ namespace SqlServerStandIn
             }
 
             s = CastCountComparison(s);
-            // Rule 11: text columns (EF Core's CREATE TABLE) compare ignoring case, as under SQL
+            // Text columns (EF Core's CREATE TABLE) compare ignoring case, as under SQL
             // Server's default collation, where a uniqueidentifier also equals its lowercase text.
             if (CreateTable.IsMatch(s))
             {
                 s = Edit(s, TextColumn, m => m.Value + " COLLATE NOCASE");
             }
 
-            // Rule 6: DELETE table -> DELETE FROM table. Rule 9: GETUTCDATE().
+            // DELETE table -> DELETE FROM table, and GETUTCDATE().
             s = Edit(s, DeleteNoFrom, m => m.Value + " FROM");
             return Edit(s, GetUtcDate, _ => UtcNowSql);
         }
 
-        // Rule 7: EXEC [dbo].[Name] @a,@b runs the stored body with the declared parameters replaced
+        // EXEC [dbo].[Name] @a,@b runs the stored body with the declared parameters replaced
         // by the arguments, in order.
         private static string RunProcedure(string name, string argumentText, SqliteCommand command)
         {
@@ -210,7 +210,7 @@ namespace SqlServerStandIn
             return Translate(body, command);
         }
 
-        // Rule 8: a line starting with SELECT after a finished SELECT/UPDATE/DELETE statement (no ;
+        // A line starting with SELECT after a finished SELECT/UPDATE/DELETE statement (no ;
         // between them) starts a new statement.
         private static string SeparateStatements(string sql)
         {
@@ -304,7 +304,7 @@ namespace SqlServerStandIn
                    $"ON CONFLICT({m.Groups[3].Value}) DO UPDATE SET {string.Join(", ", updates)}";
         }
 
-        // Rule 10: Guid values as uppercase text; @names bound ignoring case.
+        // Guid values as uppercase text; @names bound ignoring case.
         public static void BindParameters(SqliteCommand command)
         {
             var parameters = command.Parameters.Cast<SqliteParameter>().ToList();
