@@ -99,8 +99,8 @@ namespace GALREVAN.FileManagementService.Business
         /// </summary>
         private static string ReplaceChildPath(string currentPath, string currentName, string parentPath, string parentName)
         {
-            IEnumerable<string> datas = (parentPath + "/" + currentName).Split("/").Where(x => !string.IsNullOrWhiteSpace(x));
-            return string.Join("/", datas);
+            IEnumerable<string> segments = (parentPath + "/" + currentName).Split("/").Where(x => !string.IsNullOrWhiteSpace(x));
+            return string.Join("/", segments);
         }
     }
 }

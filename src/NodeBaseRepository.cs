@@ -139,7 +139,7 @@ namespace GALREVAN.FileManagementService.Business
         {
             // Three statements run in one batch and return three result sets in the order nodes,
             // metadata, ACL items, which is the order BuildNodeEntities reads them in.
-            var sp = $@"
+            var sql = $@"
 SELECT {BuildSelectAllColumns()}
 FROM {NodeEntityTableName}
 WHERE 
@@ -185,9 +185,8 @@ WHERE
             // has to live in that same database.
             using (IDbConnection conn = GetConnection(applicationIds.FirstOrDefault()))
             {
-                var res = await conn.QueryMultipleAsync(sp, new { nodeIds, applicationIds });
-                var nodes = await BuildNodeEntities(applicationIds, res);
-                return nodes;
+                var res = await conn.QueryMultipleAsync(sql, new { nodeIds, applicationIds });
+                return await BuildNodeEntities(applicationIds, res);
             }
         }
 
@@ -288,8 +287,7 @@ WHERE
                     ChangeDatabase(applicationId);
                     // Read without tracking so that the Update call below attaches this copy; a
                     // tracked instance with the same id would conflict with it.
-                    var existEntity = await qc.NodeEntities.AsNoTracking().Where(x => x.Id == node.Id).FirstOrDefaultAsync();
-                    exist = existEntity;
+                    exist = await qc.NodeEntities.AsNoTracking().Where(x => x.Id == node.Id).FirstOrDefaultAsync();
                 }
 
                 node.ApplicationId = applicationId;
@@ -443,8 +441,7 @@ WHERE
             // Queued once the rows are stored, so the jobs read the new parent, name and code.
             foreach (var item in pathJobs)
             {
-                exist = item;
-                await UpdateChildrenCompletePathJobQueue(applicationId, actorId, exist);
+                await UpdateChildrenCompletePathJobQueue(applicationId, actorId, item);
             }
 
             if (refreshCache)
@@ -456,9 +453,8 @@ WHERE
             // next reads load them fresh.
             foreach (var item in updated)
             {
-                exist = item;
-                await InvalidCache(applicationId, exist.Type);
-                await InvalidCache(applicationId, exist.Id);
+                await InvalidCache(applicationId, item.Type);
+                await InvalidCache(applicationId, item.Id);
             }
             return updated;
         }
@@ -581,7 +577,7 @@ WHERE
                     impcodes += $",@Code{i}";
                     conditionParameters.TryAdd($"@Code{i}", query.Codes.ElementAt(i));
                 }
-                res += $" {"AND ([" + nameof(NodeEntity.Code) + "] IN (" + impcodes[1..] + "))"}";
+                res += $" AND ([{nameof(NodeEntity.Code)}] IN ({impcodes[1..]}))";
             }
 
             if (query.Types != null && query.Types.Any())
@@ -594,13 +590,13 @@ WHERE
                     // that share a name prefix reuse that first value.
                     conditionParameters.TryAdd($"@Types{i}", query.Types[i]);
                 }
-                res += $" {"AND ([" + nameof(NodeEntity.Type) + "] IN (" + impcodes[1..] + ")) "}";
+                res += $" AND ([{nameof(NodeEntity.Type)}] IN ({impcodes[1..]})) ";
             }
 
             if (!query.IncludeFile)
             {
                 // Files are left out unless the query asks for them.
-                res += $" {"AND [" + nameof(NodeEntity.NodeType) + $"]<>'{NodeTypeEnum.File}'"}";
+                res += $" AND [{nameof(NodeEntity.NodeType)}]<>'{NodeTypeEnum.File}'";
             }
 
             if (query.Labels != null && query.Labels.Any())
@@ -706,7 +702,7 @@ WHERE
                     impcodes += $",@WorkflowState{i}";
                     conditionParameters.TryAdd($"@WorkflowState{i}", query.WorkflowState.ElementAt(i));
                 }
-                res += $" {"AND ([" + nameof(NodeEntity.WorkflowState) + "] IN (" + impcodes[1..] + ")) "}";
+                res += $" AND ([{nameof(NodeEntity.WorkflowState)}] IN ({impcodes[1..]})) ";
             }
 
             if (query.RelatedRoles != null && query.RelatedRoles.Any())
@@ -806,14 +802,14 @@ WHERE
 
         protected virtual string BuildRoleOwnerExpression(IEnumerable<string> queryRoles, IEnumerable<string> queryUsers, Dictionary<string, object> conditionParameters)
         {
-            string impOnwerIds = String.Empty;
+            string impOwnerIds = String.Empty;
             string roleExpression = BuildRelatedRolesQueryString(queryRoles, conditionParameters);
 
             if (queryUsers != null && queryUsers.Any())
             {
                 for (int i = 0; i < queryUsers.Count(); i++)
                 {
-                    impOnwerIds += $" OR [{nameof(NodeEntity.OwnerId)}]=@OwnerId" + i;
+                    impOwnerIds += $" OR [{nameof(NodeEntity.OwnerId)}]=@OwnerId" + i;
                     conditionParameters.TryAdd("@OwnerId" + i, queryUsers.ElementAt(i));
                 }
             }
@@ -822,10 +818,10 @@ WHERE
             {
                 // With no role part, the leading " OR" is dropped from the owner list, or an empty
                 // string comes back when there are no users either.
-                return string.IsNullOrEmpty(impOnwerIds) ? impOnwerIds : impOnwerIds[3..];
+                return string.IsNullOrEmpty(impOwnerIds) ? impOwnerIds : impOwnerIds[3..];
             }
 
-            return roleExpression + impOnwerIds;
+            return roleExpression + impOwnerIds;
         }
 
         protected virtual string BuildRelatedRolesQueryString(IEnumerable<string> relatedRoles, Dictionary<string, object> conditionParameters)
@@ -929,8 +925,8 @@ WHERE
             // or 127, so every manage entry also counts as editable.
             condition = $@"
 ({condition[3..]}) AND 
-([{nameof(ACLItemEntity.AccessType)}] = {127} OR 
-[{nameof(ACLItemEntity.AccessType)}] = {31})";
+([{nameof(ACLItemEntity.AccessType)}] = {(int)AccessType.All} OR 
+[{nameof(ACLItemEntity.AccessType)}] = {(int)AccessType.FullControlAndInherit})";
 
             return BuildAclQuery(condition);
         }
@@ -958,9 +954,9 @@ WHERE
 
             condition = $@"
 ({condition[3..]}) AND 
-([{nameof(ACLItemEntity.AccessType)}] = {15} OR 
-[{nameof(ACLItemEntity.AccessType)}] = {31} OR 
-[{nameof(ACLItemEntity.AccessType)}] = {127})";
+([{nameof(ACLItemEntity.AccessType)}] = {(int)AccessType.ModifyAndInherit} OR 
+[{nameof(ACLItemEntity.AccessType)}] = {(int)AccessType.FullControlAndInherit} OR 
+[{nameof(ACLItemEntity.AccessType)}] = {(int)AccessType.All})";
 
             return BuildAclQuery(condition);
         }
@@ -1160,7 +1156,6 @@ ISJSON([{nameof(NodeEntity.RelatedObjsJson)}]) = 1 AND
         protected virtual async Task SaveMetadataAsync(Guid applicationId, IEnumerable<NodeEntity> nodeEntities, bool? isMetadataContent)
         {
             var metadataEntities = new List<MetadataEntity>();
-            var nodeIds = new List<Guid>();
             foreach (var node in nodeEntities)
             {
                 // A null flag saves both metadata content and plain metadata; true saves only
@@ -1169,7 +1164,6 @@ ISJSON([{nameof(NodeEntity.RelatedObjsJson)}]) = 1 AND
                 {
                     var metadataContents = await this.MetadataFactory.CreateMetadataContents(applicationId, node.MetaContentType, node.Id, node.MetadataContentObj);
                     metadataEntities.AddRange(metadataContents);
-                    nodeIds.Add(node.Id);
 
                     if (isMetadataContent != null && isMetadataContent.Value)
                     {
@@ -1179,7 +1173,6 @@ ISJSON([{nameof(NodeEntity.RelatedObjsJson)}]) = 1 AND
 
                 var metadata = this.MetadataFactory.Create(applicationId, node.Id, node.MetadataObj, false);
                 metadataEntities.AddRange(metadata);
-                nodeIds.Add(node.Id);
             }
 
             if (metadataEntities == null || !metadataEntities.Any())
@@ -1223,10 +1216,10 @@ ISJSON([{nameof(NodeEntity.RelatedObjsJson)}]) = 1 AND
             node.FillCompletePathInfo(parent);
         }
 
-        protected virtual Task UpdateChildrenCompletePathJobQueue(Guid applicationId, Guid? actorId, NodeEntity exist)
+        protected virtual Task UpdateChildrenCompletePathJobQueue(Guid applicationId, Guid? actorId, NodeEntity node)
         {
             // Hangfire stores the call and its arguments; a missing actor is passed as Guid.Empty.
-            BackgroundJob.Enqueue(() => UpdateChildrenCompletePathJob(applicationId, exist.Id, (actorId ?? Guid.Empty)));
+            BackgroundJob.Enqueue(() => UpdateChildrenCompletePathJob(applicationId, node.Id, (actorId ?? Guid.Empty)));
             return Task.CompletedTask;
         }
         #endregion Helpers
@@ -1257,16 +1250,16 @@ ISJSON([{nameof(NodeEntity.RelatedObjsJson)}]) = 1 AND
             return nodeEntities;
         }
 
-        private Task<IEnumerable<NodeEntity>> BuildNodeEntities(Guid applciationId, Dapper.SqlMapper.GridReader res)
+        private Task<IEnumerable<NodeEntity>> BuildNodeEntities(Guid applicationId, Dapper.SqlMapper.GridReader res)
         {
-            return BuildNodeEntities(new Guid[] { applciationId }, res);
+            return BuildNodeEntities(new Guid[] { applicationId }, res);
         }
 
-        private ACLObject ConvertToACLObject(IIdEntity id, IEnumerable<ACLItemEntity> aclItemEntities)
+        private ACLObject ConvertToACLObject(IIdEntity entity, IEnumerable<ACLItemEntity> aclItemEntities)
         {
             return new ACLObject()
             {
-                ObjectId = id.Id.ToString(),
+                ObjectId = entity.Id.ToString(),
                 ACLItems = aclItemEntities.Select(acl => new ACLItem()
                 {
                     AccessType = acl.AccessType,

@@ -184,19 +184,19 @@ namespace GALREVAN.FileManagementService.Business
                 throw new InvalidOperationException("NodeDoesNotAllowToDelete");
             }
 
-            var folder = await _nodeService.DeleteAsync(applicationId, nodeId, actor);
+            var deletedNode = await _nodeService.DeleteAsync(applicationId, nodeId, actor);
 
             // For a file node the file record goes too. RelatedFileId is used when set, else the
             // node id, matching how the node links to its file.
             if (currentNode.NodeTypeObj == NodeTypeEnum.File)
             {
-                if (folder!.RelatedFileId.HasValue)
-                    await _fileRepository.DeleteAsync(applicationId, folder.RelatedFileId.Value);
+                if (deletedNode!.RelatedFileId.HasValue)
+                    await _fileRepository.DeleteAsync(applicationId, deletedNode.RelatedFileId.Value);
                 else
-                    await _fileRepository.DeleteAsync(applicationId, folder.Id);
+                    await _fileRepository.DeleteAsync(applicationId, deletedNode.Id);
             }
 
-            return await ConvertToNodeResponseModel(applicationId, folder, actor);
+            return await ConvertToNodeResponseModel(applicationId, deletedNode, actor);
         }
 
         public virtual async Task<List<NodeFullResponseModel>> DeleteManyAsync(Guid applicationId, Guid[] nodeIds, RequestUser actor)
@@ -276,7 +276,7 @@ namespace GALREVAN.FileManagementService.Business
         /// Applies the same partial update to a file record. The id passed is the file's own id.
         /// MetadataJson, status and content are not copied to the file.
         /// </summary>
-        public virtual async Task<FileEntity> UpdateNodeRequestToFile(Guid applicationId, Guid nodeId, NodeBasePatchUpdateRequestModel model, RequestUser actor)
+        public virtual async Task<FileEntity> UpdateNodeRequestToFile(Guid applicationId, Guid fileId, NodeBasePatchUpdateRequestModel model, RequestUser actor)
         {
             var newFile = model.AutoMap<NodeBasePatchUpdateRequestModel, FileEntity>();
 
@@ -296,7 +296,7 @@ namespace GALREVAN.FileManagementService.Business
             if (model.IsPublish != null) 
                 newFile.IsPublish = model.IsPublish.Value;
 
-            return await _fileRepository.PatchUpdateAsync(applicationId, nodeId, newFile, actor.UserId);
+            return await _fileRepository.PatchUpdateAsync(applicationId, fileId, newFile, actor.UserId);
         }
     }
 }

@@ -107,9 +107,7 @@ public class NodeMngBaseService
             filterObject.Users = new List<string>() { actor.UserId.ToString() };
         }
 
-        var res = await GetAllAsync(applicationId, filterObject);
-
-        return res;
+        return await GetAllAsync(applicationId, filterObject);
 
     }
     /// <summary>
@@ -127,9 +125,7 @@ public class NodeMngBaseService
         };
 
 
-        var res = await _nodeRepository.GetCountAsync(applicationId, filterObject);
-
-        return res;
+        return await _nodeRepository.GetCountAsync(applicationId, filterObject);
 
     }
 
@@ -143,8 +139,8 @@ public class NodeMngBaseService
         if (actor != null && actor.IsSuperUser)
             return ancestors;
 
-        var _permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
-        return ancestors.Where(x => _permissionValidator.AllowToView(x, actor, null)).ToList();
+        var permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
+        return ancestors.Where(x => permissionValidator.AllowToView(x, actor, null)).ToList();
     }
     protected virtual async Task<List<NodeEntity>> GetUserNodeDescendantsAsync(Guid applicationId, Guid? nodeId, RequestUser actor)
     {
@@ -321,8 +317,8 @@ public class NodeMngBaseService
         var ancestors = await _nodeRepository.GetAncestors(applicationId, res.Id);
 
         //Fill Permission
-        var _permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
-        _permissionValidator.SetModelPermission(res, actor, ancestors);
+        var permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
+        permissionValidator.SetModelPermission(res, actor, ancestors);
 
         if (getAncestor)
         {
@@ -387,8 +383,8 @@ public class NodeMngBaseService
         var ancestors = await _nodeRepository.GetAncestors(applicationId, res.Id);
 
         // Fill Permission
-        var _permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
-        _permissionValidator.SetModelPermission(res, actor, ancestors);
+        var permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
+        permissionValidator.SetModelPermission(res, actor, ancestors);
 
         if (getAncestor)
         {

@@ -86,10 +86,9 @@ namespace GALREVAN.FileManagementService.Business
 
             // Distinct relies on LabelsObj equality, unlike the ObjectCode grouping used for the
             // per-user label list.
-            var result = folders.Where(x => x.Type == type && x.LabelsObjs != null)
-                                .SelectMany(x => x.LabelsObjs)
-                                .Distinct();
-            return result;
+            return folders.Where(x => x.Type == type && x.LabelsObjs != null)
+                          .SelectMany(x => x.LabelsObjs)
+                          .Distinct();
         }
 
         public virtual Task<IEnumerable<NodeEntity>> ListFoldersByUserAsync(Guid applicationId, RequestUser actor)
@@ -130,9 +129,7 @@ namespace GALREVAN.FileManagementService.Business
         {
             var foldersByOwner = await ListFoldersByOwnerAsync(applicationId, actor);
             var foldersByShared = await ListEditableFoldersBySharedAsync(applicationId, actor);
-            var folders = foldersByOwner.ToList().Union(foldersByShared.ToList());
-
-            return folders;
+            return foldersByOwner.ToList().Union(foldersByShared.ToList());
         }
 
         public virtual async Task<IEnumerable<NodeEntity>> ListEditableFoldersByMeDescendantsAsync(Guid applicationId, string type, RequestUser actor)
@@ -493,14 +490,14 @@ namespace GALREVAN.FileManagementService.Business
                     {
                         // Ancestors are loaded only when requested, since the permission and
                         // ancestor filling needs an extra query and a validator lookup per node.
-                        var ancestor = await _nodeRepository.GetAncestors(applicationId, nodeFull.Id);
+                        var ancestors = await _nodeRepository.GetAncestors(applicationId, nodeFull.Id);
 
                         var permissionValidator = await _permissionValidatorResolver.GetPermissionValidator(applicationId.ToString());
-                        permissionValidator.SetModelPermission(nodeFull, actor, ancestor);
+                        permissionValidator.SetModelPermission(nodeFull, actor, ancestors);
 
-                        var ancestors = await GetUserNodeAncestorsAsync(applicationId, ancestor, actor);
+                        var userAncestors = await GetUserNodeAncestorsAsync(applicationId, ancestors, actor);
 
-                        nodeFull.Ancestors = ancestors.ToList().AutoMap<NodeEntity, SimpleNodeBaseResponseModel>();
+                        nodeFull.Ancestors = userAncestors.ToList().AutoMap<NodeEntity, SimpleNodeBaseResponseModel>();
                         result.Add(nodeFull);
                     }
                 }
@@ -596,13 +593,13 @@ namespace GALREVAN.FileManagementService.Business
         {
             // Loaded before deletion so before-delete interceptors see the node as it was.
             // Interceptors get whatever the repository returns, including null for an unknown id.
-            var exits = await _nodeRepository.FindAsync(applicationId, nodeId);
+            var exist = await _nodeRepository.FindAsync(applicationId, nodeId);
 
             if (_nodeBeforeDeletedInterceptors != null && _nodeBeforeDeletedInterceptors.Any())
             {
                 foreach (var interceptor in _nodeBeforeDeletedInterceptors.OrderBy(x => x.Order))
                 {
-                    await interceptor.Intercept(applicationId, exits, actor);
+                    await interceptor.Intercept(applicationId, exist, actor);
                 }
             }
 
