@@ -134,8 +134,7 @@ namespace GALREVAN.FileManagementService.Business
             // A null Compare list gives no iterations, so the filter yields an empty string.
             for (int i = 0; i < metadataFilter.Compare?.Count; i++)
             {
-                var curentQuery = BuildCompare(indexQuery, indexFilter, i, metadataFilter, conditionParameters);
-                queryString += curentQuery;
+                queryString += BuildCompare(indexQuery, indexFilter, i, metadataFilter, conditionParameters);
             }
 
             if (string.IsNullOrEmpty(queryString))

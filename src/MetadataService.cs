@@ -145,7 +145,7 @@ public class MetadataService : IMetadataService
             // field name, earlier items have already been given new Ids even though nothing is
             // saved.
             if (string.IsNullOrEmpty(metadata.MetaFieldName))
-                throw new ArgumentException("Message_MetaFieldNameNotNullOrEmpty");
+                throw new ArgumentException(IMetadataService.Message_MetaFieldNameNotNullOrEmpty);
 
             nodeIdsDistinct.Add(metadata.NodeId);
 

@@ -88,7 +88,7 @@ namespace GALREVAN.FileManagementService.Business
         public virtual async Task<WorkContentIdObject> FindLatestByNodeAsync(Guid applicationId, Guid nodeId)
         {
             var strSelect = "SELECT w.Id, w.ApplicationId ";
-            strSelect = $@"{strSelect}" + $@"FROM {WorkContentEntityTableName} w ";
+            strSelect += $@"FROM {WorkContentEntityTableName} w ";
             strSelect += @"WHERE ApplicationId=@applicationId";
             strSelect += " AND IsDeleted=0";
             strSelect += " AND FkNodeId=@nodeId";
@@ -179,7 +179,7 @@ namespace GALREVAN.FileManagementService.Business
                 // Ids come from the paged query above as Guid values, so each is quoted as a
                 // literal rather than bound as a parameter. The paging already limits how many ids
                 // the IN list can hold.
-                conditionQuery = $@" {"Id"} IN ({string.Join(",", ids.Select(x => $@"'{x}'"))}) ";
+                conditionQuery = $@" Id IN ({string.Join(",", ids.Select(x => $@"'{x}'"))}) ";
                 return await conn.QueryAsync<WorkContentEntity>(
                     queryTable,
                     BuildSelectAllColumns(),
@@ -229,9 +229,9 @@ namespace GALREVAN.FileManagementService.Business
             var sortExpression = BuildSortExpression(queryModel);
             using (var conn = GetConnection(applicationId))
             {
-                var query = $@"{WorkContentEntityTableName} n";
+                var queryTable = $@"{WorkContentEntityTableName} n";
                 return await conn.GetListAsync<WorkContentIdObject>(
-                    query,
+                    queryTable,
                     @"n.Id, n.ApplicationId",
                     conditionQuery,
                     param,
@@ -481,11 +481,11 @@ namespace GALREVAN.FileManagementService.Business
                 // The metadata builder may add its own entries to conditionParameters. An empty
                 // result adds no condition; it reads @ApplicationIds and the name MetadataEntity,
                 // which is pointed at the real table name here.
-                var queryBuilder = query.BuildMetadataQuery<WorkContentEntity>(conditionParameters);
-                if (!string.IsNullOrEmpty(queryBuilder))
+                var metadataCondition = query.BuildMetadataQuery<WorkContentEntity>(conditionParameters);
+                if (!string.IsNullOrEmpty(metadataCondition))
                 {
                     conditionParameters.TryAdd(@"@ApplicationIds", new[] { applicationId });
-                    sql = $@"{sql} AND {queryBuilder.Replace(nameof(MetadataEntity), MetadataEntityTableName)} ";
+                    sql = $@"{sql} AND {metadataCondition.Replace(nameof(MetadataEntity), MetadataEntityTableName)} ";
                 }
             }
 
@@ -560,7 +560,7 @@ namespace GALREVAN.FileManagementService.Business
         /// </summary>
         private string BuildSelectAllColumns()
         {
-            var strSelect = @"[Id]
+            return @"[Id]
 ,[FkNodeId]
 ,[ApplicationId]
 ,[Type]
@@ -603,7 +603,6 @@ namespace GALREVAN.FileManagementService.Business
 ,[CreatedOnDate]
 ,[WorkflowStatus]
 ,[WorkflowState]";
-            return strSelect;
         }
 
         /// <summary>

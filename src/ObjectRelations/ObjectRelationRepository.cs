@@ -137,11 +137,11 @@ public class ObjectRelationRepository : IObjectRelationRepository
         if (queryModel.ListTextSearch != null && queryModel.ListTextSearch.Any())
         {
             var predicate = PredicateBuilder.New<ObjectRelationEntity>();
-            foreach (var ts in queryModel.ListTextSearch)
+            foreach (var term in queryModel.ListTextSearch)
             {
                 // Substring match against the serialized related-objects JSON; a row matches if it
                 // contains any of the terms.
-                predicate = predicate.Or(q => q.RelatedObjsJson.Contains(ts));
+                predicate = predicate.Or(q => q.RelatedObjsJson.Contains(term));
             }
             query = query.Where(predicate);
         }

@@ -79,12 +79,12 @@ namespace GALREVAN.FileManagementService.Business.ModelFactories.Metadata
                     // text. Infinity and NaN count as unparsable.
                     if (metadataContent.FieldType == MetafieldTypeEnum.Decimal)
                     {
-                        var values = fieldValue?.ToDoubleValues();
-                        if (!values.HasValue || double.IsInfinity(values.Value) || double.IsNaN(values.Value))
+                        var doubleValue = fieldValue?.ToDoubleValues();
+                        if (!doubleValue.HasValue || double.IsInfinity(doubleValue.Value) || double.IsNaN(doubleValue.Value))
                         {
                             throw new ArgumentException("FieldValue must be numeric.");
                         }
-                        metadataContent.DoubleValue = values;
+                        metadataContent.DoubleValue = doubleValue;
                     }
                     if (metadataContent.FieldType == MetafieldTypeEnum.DateTime)
                     {
@@ -171,10 +171,10 @@ namespace GALREVAN.FileManagementService.Business.ModelFactories.Metadata
 
             var fieldValue = metaField.FieldValues;
 
-            var values = fieldValue?.ToDoubleValues();
-            if (values != null && !double.IsInfinity((double)values) && !double.IsNaN((double)values))
+            var doubleValue = fieldValue?.ToDoubleValues();
+            if (doubleValue != null && !double.IsInfinity((double)doubleValue) && !double.IsNaN((double)doubleValue))
             {
-                metadataContent.DoubleValue = values;
+                metadataContent.DoubleValue = doubleValue;
 
                 // A caller-supplied Unknown type is left as Unknown even after a successful parse.
                 // Any other mismatched type is overwritten with the inferred one.
