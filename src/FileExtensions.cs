@@ -16,9 +16,9 @@ public static class FileExtensions
     /// unchanged.
     /// </summary>
     public static FileEntity ConvertIFormFileToFileEntity(this IFormFile file, System.Guid applicationId, RequestUser actor) {
-        FileEntity input = new FileEntity();
-        input.Name = file.FileName;
-        input.FileMetadataObject = new FileMetadata()
+        FileEntity fileEntity = new FileEntity();
+        fileEntity.Name = file.FileName;
+        fileEntity.FileMetadataObject = new FileMetadata()
         {
             FileName = Framework.Common.Utils.RemoveSpecialCharacters(Framework.Common.Utils.RemoveVietnameseSign(file.FileName)).Replace(" ", ""),
             FileType = file.ContentType,
@@ -26,10 +26,10 @@ public static class FileExtensions
             Type = FileUtils.GetFileType(file.FileName).ToString()
         };
         // New uploads start published and owned by the requesting user.
-        input.IsPublish = new bool?(true);
-        input.ApplicationId = applicationId;
-        input.OwnerId =  actor.UserId;
-        input.NodeTypeObj = NodeTypeEnum.File;
-        return input;
+        fileEntity.IsPublish = true;
+        fileEntity.ApplicationId = applicationId;
+        fileEntity.OwnerId =  actor.UserId;
+        fileEntity.NodeTypeObj = NodeTypeEnum.File;
+        return fileEntity;
     }
 }

@@ -66,7 +66,7 @@ public class FileUrlGenerator : IFileUrlGenerator
 
         // The default expiry uses local time; a token built at 10:00 expires at 10:15 unless
         // expiredTime is given.
-        var t = new Framework.Common.Token.TokenObject<FileTokenContent>
+        var tokenObject = new Framework.Common.Token.TokenObject<FileTokenContent>
         {
             ObjectId = fileEntity.Id,
             ValidTo = expiredTime.HasValue ? expiredTime.Value : DateTime.Now.AddMinutes(15),
@@ -77,7 +77,7 @@ public class FileUrlGenerator : IFileUrlGenerator
                 UserId = userId
             }
         };
-        return await GenerateUrl(request, applicationId, t, getOriginUrl);
+        return await GenerateUrl(request, applicationId, tokenObject, getOriginUrl);
     }
 
     /// <summary>

@@ -344,14 +344,14 @@ namespace GALREVAN.FileManagementService.Business.Permissions
             var userRoles = actor.ListRoles;
             // Assumes the entity also implements INodeRelationBase; if it does not, this cast
             // yields null and the property access below throws.
-            var models = entity as INodeRelationBase;
+            var relationEntity = entity as INodeRelationBase;
 
             if (userRoles == null)
             {
                 return false;
             }
 
-            if (models.RelatedRoleCodeObjects != null && models.RelatedRoleCodeObjects.Any() && models.RelatedRoleCodeObjects.Any(x => userRoles.Contains(x)))
+            if (relationEntity.RelatedRoleCodeObjects != null && relationEntity.RelatedRoleCodeObjects.Any() && relationEntity.RelatedRoleCodeObjects.Any(x => userRoles.Contains(x)))
             {
                 return true;
             }

@@ -36,8 +36,7 @@ namespace GALREVAN.FileManagementService.Business.UserNode
             // Table name comes from the EF model so raw SQL follows any mapping change; values go
             // in as parameters.
             var query = $"SELECT [UserId],[RootNodeIds],[ApplicationId] FROM [{TableNameUserNodeRepository}] WHERE [UserId] = @userId AND [ApplicationId] = @applicationId";
-            var nodeUserEntity = await conn.QueryFirstOrDefaultAsync<NodeUserEntity>(query, parameter);
-            return nodeUserEntity;
+            return await conn.QueryFirstOrDefaultAsync<NodeUserEntity>(query, parameter);
         }
 
         /// <summary>
