@@ -110,7 +110,7 @@ namespace GALREVAN.FileManagementService.Business
             // The bounds used by GetAncestors and GetDescendents come from the
             // VirtualFoldersReorder procedure. It must run after SaveChanges so that it sees the
             // new or moved row.
-            await this.ReorderRoles(applicationId);
+            await this.ReorderFolders(applicationId);
             this.InvalidCache(applicationId);
             // When an existing folder is updated, the tracked oldInfo is written and returned, so
             // the caller gets the stored created fields.
@@ -243,9 +243,9 @@ namespace GALREVAN.FileManagementService.Business
             }
 
             // All folders are saved in one SaveChangesAsync call, and then the tree is reordered
-            // once. ReorderRoles also drops the cache, so no separate invalidation is needed here.
+            // once. ReorderFolders also drops the cache, so no separate invalidation is needed here.
             await this._dbContext.SaveChangesAsync();
-            await this.ReorderRoles(applicationId);
+            await this.ReorderFolders(applicationId);
             return updated;
         }
 
@@ -380,12 +380,12 @@ namespace GALREVAN.FileManagementService.Business
 
 
         //--------------------------------------------------
-        public virtual async Task ReorderRoles(Guid applicationId)
+        public virtual async Task ReorderFolders(Guid applicationId)
         {
             var parms = new List<SqlParameter>{
                 new SqlParameter("@ApplicationId", applicationId),
             };
-            // ReorderRoles rebuilds the nested-set bounds for the whole application. Dropping the
+            // ReorderFolders rebuilds the nested-set bounds for the whole application. Dropping the
             // cache afterwards is required, because the cached entities still hold the old
             // c_left/c_right values.
             await this._dbContext.ExecuteCommand("VirtualFoldersReorder", parms);

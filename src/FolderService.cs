@@ -407,10 +407,10 @@ namespace GALREVAN.FileManagementService.Business
         /// </returns>
         public virtual async Task<VirtualFolder> DeleteAsync(Guid applicationId, Guid folderId, Guid actorId)
         {
-            var descsCount = await GetDescendents(applicationId, folderId);
+            var descendants = await GetDescendents(applicationId, folderId);
             // The descendant query can return the folder itself, so only entries with a different
             // ID count as children; deleting is refused as soon as one real subfolder exists.
-            if (descsCount.Any(x => x.Id != folderId))
+            if (descendants.Any(x => x.Id != folderId))
             {
                 throw new InvalidOperationException("FolderContainsChildren");
             }
@@ -443,10 +443,10 @@ namespace GALREVAN.FileManagementService.Business
         /// </returns>
         public virtual async Task<VirtualFolder> DeleteAsync(Guid applicationId, string type, Guid folderId, Guid actorId)
         {
-            var descsCount = await GetDescendents(applicationId, type, folderId);
+            var descendants = await GetDescendents(applicationId, type, folderId);
             // The descendant search here is limited to the given type, so only subfolders of that
             // type block this delete; the folder's own entry is still excluded by ID.
-            if (descsCount.Any(x => x.Id != folderId))
+            if (descendants.Any(x => x.Id != folderId))
             {
                 throw new InvalidOperationException("FolderContainsChildren");
             }

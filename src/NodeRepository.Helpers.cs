@@ -85,7 +85,7 @@ namespace GALREVAN.FileManagementService.Business
         {
             // For example, an application ID of 1b4e28ba-2fa1-11d2-883f-0016d3cca427 gives the key
             // "Sfolder-All-1b4e28ba-2fa1-11d2-883f-0016d3cca427".
-            return "Sfolder-All-" + applicationId;
+            return CachePrefix + "All-" + applicationId;
         }
 
         private string GetPropertyName<T>(Expression<Func<T>> propertyLambda)

@@ -477,14 +477,10 @@ namespace GALREVAN.FileManagementService.Business
             // CombineACLObject therefore runs twice per child, and the loop works on fresh
             // NodeEntity instances.
             var updatePatches = children
-                .Select(x =>
+                .Select(x => new NodeEntity
                 {
-                    var item = new NodeEntity
-                    {
-                        Id = x.Id,
-                        ACLObject = ACLUtils.CombineACLObject(x.ACLObject, parentACL),
-                    };
-                    return item;
+                    Id = x.Id,
+                    ACLObject = ACLUtils.CombineACLObject(x.ACLObject, parentACL),
                 });
             // Runs with every flag off, so it does not enqueue more jobs or clear the cache. The
             // recursion below does the descent instead.

@@ -53,8 +53,7 @@ namespace GALREVAN.FileManagementService.Business
             {
                 // AsNoTracking means the cached entities are detached from the context, and
                 // soft-deleted rows are left out of the cache.
-                var result = await _dbContext.VirtualFolders.AsNoTracking().Where(x => x.ApplicationId == applicationId && x.IsDeleted == false).ToListAsync();
-                return result;
+                return await _dbContext.VirtualFolders.AsNoTracking().Where(x => x.ApplicationId == applicationId && x.IsDeleted == false).ToListAsync();
             });
         }
 
@@ -234,9 +233,7 @@ namespace GALREVAN.FileManagementService.Business
             {
                 // This reads the database directly and does not filter on IsDeleted, so it can
                 // return a soft-deleted node that the cached path would not find.
-                var result = await _dbContext.VirtualFolders.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == nodeId);
-                
-                return result;
+                return await _dbContext.VirtualFolders.AsNoTracking().FirstOrDefaultAsync(x => x.ApplicationId == applicationId && x.Id == nodeId);
             }
             else
             {

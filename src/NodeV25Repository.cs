@@ -18,7 +18,7 @@ namespace GALREVAN.FileManagementService.Business
 {
     public class NodeV25Repository : DirectQueryNodeRepository
     {
-        public NodeV25Repository(FileMngDataContext dbContext, ICacheService cacheService, IACLItemRepository aclItemRepository, IMetadataRepository metadataRepository, IMetadataContentRepository metadataContentRepository, IFileRepository fileRepository, IDbConectionStringResolver dbConnectionStringResolver)
+        public NodeV25Repository(FileMngDataContext dbContext, ICacheService cacheService, IACLItemRepository aclItemRepository, IMetadataRepository metadataRepository, IMetadataContentRepository metadataContentRepository, IFileRepository fileRepository, IDbConnectionStringResolver dbConnectionStringResolver)
             : base(dbContext, cacheService, aclItemRepository, metadataRepository, metadataContentRepository, fileRepository, dbConnectionStringResolver)
         { }
 
@@ -112,7 +112,7 @@ WHERE [{nameof(NodeEntity.ApplicationId)}] = @applicationId AND [{nameof(ACLItem
         /// and drop these assignments. The metadata and ACL lists are scanned once per node, so the
         /// cost grows with nodes times rows.
         /// </summary>
-        private IEnumerable<NodeEntity> BuildNodeEntities(IEnumerable<NodeEntity> nodes, IEnumerable<MetadataEntity> metadataEntities, IEnumerable<ACLItemEntity> aCLItemEntities)
+        private IEnumerable<NodeEntity> BuildNodeEntities(IEnumerable<NodeEntity> nodes, IEnumerable<MetadataEntity> metadataEntities, IEnumerable<ACLItemEntity> aclItemEntities)
         {
             foreach (var node in nodes)
             {
@@ -124,7 +124,7 @@ WHERE [{nameof(NodeEntity.ApplicationId)}] = @applicationId AND [{nameof(ACLItem
                 node.ACLObject = new Framework.Entities.ACLObject
                 {
                     ObjectId = node.Id.ToString(),
-                    ACLItems = ConvertACLItemEntity(aCLItemEntities, node.Id).ToList()
+                    ACLItems = ConvertACLItemEntity(aclItemEntities, node.Id).ToList()
                 };
             }
             return nodes;
@@ -133,9 +133,9 @@ WHERE [{nameof(NodeEntity.ApplicationId)}] = @applicationId AND [{nameof(ACLItem
         /// <summary>
         /// Lazy filter; the caller's ToList makes it run once.
         /// </summary>
-        private IEnumerable<ACLItem> ConvertACLItemEntity(IEnumerable<ACLItemEntity> aCLItemEntities, Guid nodeId)
+        private IEnumerable<ACLItem> ConvertACLItemEntity(IEnumerable<ACLItemEntity> aclItemEntities, Guid nodeId)
         {
-            foreach (var item in aCLItemEntities)
+            foreach (var item in aclItemEntities)
             {
                 if (item.NodeId == nodeId)
                     yield return new ACLItem

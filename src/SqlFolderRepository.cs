@@ -48,75 +48,75 @@ namespace GALREVAN.FileManagementService.Business
             var updated = new List<VirtualFolder>();
             foreach (var folder in folders)
             {
-                VirtualFolder p = null;
+                VirtualFolder oldInfo = null;
                 if (folder.Id == Guid.Empty)
                 {
                     folder.Id = Guid.NewGuid();
                 }
                 else
                 {
-                    // FindAsync reads from the cached AsNoTracking list, so p is not tracked by
+                    // FindAsync reads from the cached AsNoTracking list, so oldInfo is not tracked by
                     // the context. Update below attaches it and marks every property modified, so
                     // the full row is written.
-                    p = await this.FindAsync(applicationId, folder.Id);
+                    oldInfo = await this.FindAsync(applicationId, folder.Id);
                 }
 
                 folder.ApplicationId = applicationId;
-                if (p != null)
+                if (oldInfo != null)
                 {
-                    var oldParentId = p.ParentId;
-                    p.ApplicationId = applicationId;
-                    p.NodeTypeObj = NodeTypeEnum.Folder;
-                    p.Status = folder.Status;
-                    p.Name = folder.Name;
-                    p.Description = folder.Description;
-                    p.SortOrder = folder.SortOrder;
-                    p.FolderPath = folder.FolderPath;
-                    p.ImageUrl = folder.ImageUrl;
-                    p.MappedId = folder.MappedId;
-                    p.MappedPath = folder.MappedPath;
+                    var oldParentId = oldInfo.ParentId;
+                    oldInfo.ApplicationId = applicationId;
+                    oldInfo.NodeTypeObj = NodeTypeEnum.Folder;
+                    oldInfo.Status = folder.Status;
+                    oldInfo.Name = folder.Name;
+                    oldInfo.Description = folder.Description;
+                    oldInfo.SortOrder = folder.SortOrder;
+                    oldInfo.FolderPath = folder.FolderPath;
+                    oldInfo.ImageUrl = folder.ImageUrl;
+                    oldInfo.MappedId = folder.MappedId;
+                    oldInfo.MappedPath = folder.MappedPath;
                     if (folder.ParentId.HasValue && folder.ParentId != oldParentId)
                     {
-                        p.ParentId = folder.ParentId;
+                        oldInfo.ParentId = folder.ParentId;
                         reorder = true;
                     }
                     
-                    p.ObjectId = folder.ObjectId;
-                    p.ObjectType = folder.ObjectType;
+                    oldInfo.ObjectId = folder.ObjectId;
+                    oldInfo.ObjectType = folder.ObjectType;
                     
-                    p.ParentId = folder.ParentId;
-                    p.MetaContentType = folder.MetaContentType;
-                    p.MetadataJson = folder.MetadataJson;
-                    p.OwnerId = folder.OwnerId;
-                    p.IsDeleted = folder.IsDeleted;
-                    p.IsPublish = folder.IsPublish;
-                    p.IsSearchable = folder.IsSearchable;
-                    p.RelatedBaseCategory = folder.RelatedBaseCategory;
-                    p.RelatedFondId = folder.RelatedFondId;
-                    p.RelatedArchiveTypeId = folder.RelatedArchiveTypeId;
-                    p.RelatedRecordCollectionId = folder.RelatedRecordCollectionId;
-                    p.RelatedRecordId = folder.RelatedRecordId;
-                    p.RelatedProjectId = folder.RelatedProjectId;
-                    p.RelatedTaskId = folder.RelatedTaskId;
-                    p.RelatedRespartnerId = folder.RelatedRespartnerId;
-                    p.RelatedObject1 = folder.RelatedObject1;
-                    p.RelatedObject1Type = folder.RelatedObject1Type;
-                    p.RelatedObject2 = folder.RelatedObject2;
-                    p.RelatedObject2Type = folder.RelatedObject2Type;
-                    p.MetadataObj = folder.MetadataObj;
-                    p.MetadataContentObj = folder.MetadataContentObj;
-                    p.LabelsObjs = folder.LabelsObjs;
-                    p.ACLObject = folder.ACLObject;
+                    oldInfo.ParentId = folder.ParentId;
+                    oldInfo.MetaContentType = folder.MetaContentType;
+                    oldInfo.MetadataJson = folder.MetadataJson;
+                    oldInfo.OwnerId = folder.OwnerId;
+                    oldInfo.IsDeleted = folder.IsDeleted;
+                    oldInfo.IsPublish = folder.IsPublish;
+                    oldInfo.IsSearchable = folder.IsSearchable;
+                    oldInfo.RelatedBaseCategory = folder.RelatedBaseCategory;
+                    oldInfo.RelatedFondId = folder.RelatedFondId;
+                    oldInfo.RelatedArchiveTypeId = folder.RelatedArchiveTypeId;
+                    oldInfo.RelatedRecordCollectionId = folder.RelatedRecordCollectionId;
+                    oldInfo.RelatedRecordId = folder.RelatedRecordId;
+                    oldInfo.RelatedProjectId = folder.RelatedProjectId;
+                    oldInfo.RelatedTaskId = folder.RelatedTaskId;
+                    oldInfo.RelatedRespartnerId = folder.RelatedRespartnerId;
+                    oldInfo.RelatedObject1 = folder.RelatedObject1;
+                    oldInfo.RelatedObject1Type = folder.RelatedObject1Type;
+                    oldInfo.RelatedObject2 = folder.RelatedObject2;
+                    oldInfo.RelatedObject2Type = folder.RelatedObject2Type;
+                    oldInfo.MetadataObj = folder.MetadataObj;
+                    oldInfo.MetadataContentObj = folder.MetadataContentObj;
+                    oldInfo.LabelsObjs = folder.LabelsObjs;
+                    oldInfo.ACLObject = folder.ACLObject;
 
                     if (actorId != null)
                     {
-                        p.LastModifiedByUserId = actorId;
+                        oldInfo.LastModifiedByUserId = actorId;
                     }
 
-                    p.LastModifiedOnDate = DateTime.Now;
+                    oldInfo.LastModifiedOnDate = DateTime.Now;
 
-                    this._dbContext.VirtualFolders.Update(p);
-                    updated.Add(p);
+                    this._dbContext.VirtualFolders.Update(oldInfo);
+                    updated.Add(oldInfo);
                 }
                 else
                 {
@@ -178,188 +178,188 @@ namespace GALREVAN.FileManagementService.Business
 
             foreach (var folder in folders)
             {
-                var p = await this.FindAsync(applicationId, folder.Id);
-                if (p != null)
+                var oldInfo = await this.FindAsync(applicationId, folder.Id);
+                if (oldInfo != null)
                 {
                     // Patch rule: a null value, and for strings a null or whitespace value, leaves
                     // the stored field unchanged. A patch can therefore never clear these fields
                     // back to null or empty.
                     if (!string.IsNullOrWhiteSpace(folder.Name))
                     {
-                        p.Name = folder.Name;
+                        oldInfo.Name = folder.Name;
                     }
 
                     if (folder.Description != null)
                     {
-                        p.Description = folder.Description;
+                        oldInfo.Description = folder.Description;
                     }
 
                     if (folder.FolderPath != null)
                     {
-                        p.FolderPath = folder.FolderPath;
+                        oldInfo.FolderPath = folder.FolderPath;
                     }
 
                     if (folder.ImageUrl != null)
                     {
-                        p.ImageUrl = folder.ImageUrl;
+                        oldInfo.ImageUrl = folder.ImageUrl;
                     }
 
                     if (folder.MappedId != null)
                     {
-                        p.MappedId = folder.MappedId;
+                        oldInfo.MappedId = folder.MappedId;
                     }
 
                     if (folder.MappedPath != null)
                     {
-                        p.MappedPath = folder.MappedPath;
+                        oldInfo.MappedPath = folder.MappedPath;
                     }
 
-                    if (folder.ParentId.HasValue && folder.ParentId != p.ParentId)
+                    if (folder.ParentId.HasValue && folder.ParentId != oldInfo.ParentId)
                     {
                         // Moving under another parent resets RelatedObjectIdList to empty. The
                         // move is ignored when ParentId is null, so a patch cannot move a folder
                         // to the root.
-                        p.RelatedObjectIdList = new List<string>();
-                        p.ParentId = folder.ParentId;
+                        oldInfo.RelatedObjectIdList = new List<string>();
+                        oldInfo.ParentId = folder.ParentId;
                         reorder = true;
                     }
 
                     if (!string.IsNullOrWhiteSpace(folder.MetaContentType))
                     {
-                        p.MetaContentType = folder.MetaContentType;
+                        oldInfo.MetaContentType = folder.MetaContentType;
                     }
                     if (!string.IsNullOrWhiteSpace(folder.MetadataJson))
                     {
-                        p.MetadataJson = folder.MetadataJson;
+                        oldInfo.MetadataJson = folder.MetadataJson;
                     }
                     if (folder.OwnerId.HasValue)
                     {
-                        p.OwnerId = folder.OwnerId;
+                        oldInfo.OwnerId = folder.OwnerId;
                     }
                     if (folder.RelatedBaseCategory.HasValue)
                     {
-                        p.RelatedBaseCategory = folder.RelatedBaseCategory;
+                        oldInfo.RelatedBaseCategory = folder.RelatedBaseCategory;
                     }
 
                     if (folder.RelatedFondId.HasValue)
                     {
-                        p.RelatedFondId = folder.RelatedFondId;
+                        oldInfo.RelatedFondId = folder.RelatedFondId;
                     }
 
                     if (folder.RelatedArchiveTypeId.HasValue)
                     {
-                        p.RelatedArchiveTypeId = folder.RelatedArchiveTypeId;
+                        oldInfo.RelatedArchiveTypeId = folder.RelatedArchiveTypeId;
                     }
 
                     if (folder.RelatedRecordCollectionId.HasValue)
                     {
-                        p.RelatedRecordCollectionId = folder.RelatedRecordCollectionId;
+                        oldInfo.RelatedRecordCollectionId = folder.RelatedRecordCollectionId;
                     }
 
                     if (folder.RelatedRecordId.HasValue)
                     {
-                        p.RelatedRecordId = folder.RelatedRecordId;
+                        oldInfo.RelatedRecordId = folder.RelatedRecordId;
                     }
 
                     if (folder.RelatedProjectId.HasValue)
                     {
-                        p.RelatedProjectId = folder.RelatedProjectId;
+                        oldInfo.RelatedProjectId = folder.RelatedProjectId;
                     }
 
                     if (folder.RelatedTaskId.HasValue)
                     {
-                        p.RelatedTaskId = folder.RelatedTaskId;
+                        oldInfo.RelatedTaskId = folder.RelatedTaskId;
                     }
 
                     if (folder.RelatedRespartnerId.HasValue)
                     {
-                        p.RelatedRespartnerId = folder.RelatedRespartnerId;
+                        oldInfo.RelatedRespartnerId = folder.RelatedRespartnerId;
                     }
 
                     if (folder.RelatedObject1.HasValue)
                     {
-                        p.RelatedObject1 = folder.RelatedObject1;
+                        oldInfo.RelatedObject1 = folder.RelatedObject1;
                     }
 
                     if (!string.IsNullOrWhiteSpace(folder.RelatedObject1Type))
                     {
-                        p.RelatedObject1Type = folder.RelatedObject1Type;
+                        oldInfo.RelatedObject1Type = folder.RelatedObject1Type;
                     }
 
                     if (folder.RelatedObject2.HasValue)
                     {
-                        p.RelatedObject2 = folder.RelatedObject2;
+                        oldInfo.RelatedObject2 = folder.RelatedObject2;
                     }
 
                     if (!string.IsNullOrWhiteSpace(folder.RelatedObject2Type))
                     {
-                        p.RelatedObject2Type = folder.RelatedObject2Type;
+                        oldInfo.RelatedObject2Type = folder.RelatedObject2Type;
                     }
 
 
                     if (folder.ObjectId.HasValue)
                     {
-                        p.ObjectId = folder.ObjectId;
+                        oldInfo.ObjectId = folder.ObjectId;
                     }
 
                     if (!string.IsNullOrWhiteSpace(folder.ObjectType))
                     {
-                        p.ObjectType = folder.ObjectType;
+                        oldInfo.ObjectType = folder.ObjectType;
                     }
 
                     if (folder.LabelsObjs != null)
                     {
-                        p.LabelsObjs = folder.LabelsObjs;
+                        oldInfo.LabelsObjs = folder.LabelsObjs;
                     }
                     if (!string.IsNullOrWhiteSpace(folder.LabelsJson))
                     {
-                        p.LabelsJson = folder.LabelsJson;
+                        oldInfo.LabelsJson = folder.LabelsJson;
                     }
 
                     if (folder.MetadataObj != null)
                     {
-                        p.MetadataObj = folder.MetadataObj;
+                        oldInfo.MetadataObj = folder.MetadataObj;
                     }
 
                     // The ACL is replaced only when the incoming object carries an item list. An
                     // ACLObject with null ACLItems leaves the stored ACL in place.
                     if (folder.ACLObject != null && folder.ACLObject.ACLItems != null)
                     {
-                        p.ACLObject = folder.ACLObject;
+                        oldInfo.ACLObject = folder.ACLObject;
                     }
 
                     // After a patch the folder always has a non-null ACLObject with a non-null
                     // ACLItems list, even when neither was stored before.
-                    if (p.ACLObject == null)
+                    if (oldInfo.ACLObject == null)
                     {
-                        p.ACLObject = new ACLObject();
+                        oldInfo.ACLObject = new ACLObject();
                     }
 
-                    if (p.ACLObject.ACLItems == null)
+                    if (oldInfo.ACLObject.ACLItems == null)
                     {
-                        p.ACLObject.ACLItems = new List<ACLItem>();
+                        oldInfo.ACLObject.ACLItems = new List<ACLItem>();
                     }
 
                     if (folder.RelatedRoleCodeObjects != null)
                     {
-                        p.RelatedRoleCode = folder.RelatedRoleCode;
+                        oldInfo.RelatedRoleCode = folder.RelatedRoleCode;
                     }
                     if (!string.IsNullOrWhiteSpace(folder.RelatedRoleCode))
                     {
-                        p.RelatedRoleCode = folder.RelatedRoleCode;
+                        oldInfo.RelatedRoleCode = folder.RelatedRoleCode;
                     }
                     if (!string.IsNullOrWhiteSpace(folder.ImageUrl))
                     {
-                        p.ImageUrl = folder.ImageUrl;
+                        oldInfo.ImageUrl = folder.ImageUrl;
                     }
 
                     // The patch caller is always recorded as last modifier, unlike the save path,
                     // which keeps the previous modifier when actorId is null.
-                    p.LastModifiedOnDate = DateTime.Now;
-                    p.LastModifiedByUserId = actorId;
+                    oldInfo.LastModifiedOnDate = DateTime.Now;
+                    oldInfo.LastModifiedByUserId = actorId;
 
-                    this._dbContext.VirtualFolders.Update(p);
-                    updated.Add(p);
+                    this._dbContext.VirtualFolders.Update(oldInfo);
+                    updated.Add(oldInfo);
                 }
             }
 
@@ -438,19 +438,13 @@ namespace GALREVAN.FileManagementService.Business
         {
             var all = await this.ListAllAsync(applicationId);
 
-            FolderQueryModel sizeQuery = query;
-            int? pageSize = query.PageSize;
-            sizeQuery.PageSize = new int?(pageSize.HasValue ? pageSize.GetValueOrDefault() : 20);
-            FolderQueryModel pageQuery = query;
-            pageSize = query.CurrentPage;
-            pageQuery.CurrentPage = new int?(pageSize.HasValue ? pageSize.GetValueOrDefault() : 1);
+            query.PageSize = query.PageSize ?? 20;
+            query.CurrentPage = query.CurrentPage ?? 1;
             string sort = QueryUtils.FormatSortInput(query.Sort);
-            var query2 = BuildQuery(applicationId, query);
-            IEnumerable<VirtualFolder> content = all.Where(query2);
-            pageSize = query.CurrentPage;
-            int currentPage = pageSize.HasValue ? pageSize.GetValueOrDefault() : 1;
-            pageSize = query.PageSize;
-            int size = pageSize.HasValue ? pageSize.GetValueOrDefault() : 20;
+            var predicate = BuildQuery(applicationId, query);
+            IEnumerable<VirtualFolder> content = all.Where(predicate);
+            int currentPage = query.CurrentPage ?? 1;
+            int size = query.PageSize ?? 20;
             return content.GetPaged(currentPage, size, sort);
         }
 
@@ -458,7 +452,7 @@ namespace GALREVAN.FileManagementService.Business
         {
             // A null parentId returns every folder of the application, not only the root folders.
             // A non-null parentId matches only folders whose ParentId is set and equal to it.
-            return (await this.ListAllAsync(applicationId)).Where(x => parentId.HasValue ? x.ParentId.HasValue ? x.ParentId.GetValueOrDefault() == parentId.GetValueOrDefault() : false : true);
+            return (await this.ListAllAsync(applicationId)).Where(x => !parentId.HasValue || x.ParentId == parentId);
         }
 
         public virtual async Task<IEnumerable<VirtualFolder>> GetAncestors(Guid applicationId, Guid? childFolderId)

@@ -55,9 +55,9 @@ namespace GALREVAN.FileManagementService.Business.Permissions
 
             // Assumes every entity passed here also implements INodeRelationBase; otherwise the
             // cast yields null and the next line throws.
-            var g = entity as INodeRelationBase;
+            var relationEntity = entity as INodeRelationBase;
             // A role link on the item grants view even when the item has no access-list entries.
-            if (g.RelatedRoleCodeObjects != null && g.RelatedRoleCodeObjects.Any() && userRoles != null && g.RelatedRoleCodeObjects.Any(x => userRoles.Contains(x)))
+            if (relationEntity.RelatedRoleCodeObjects != null && relationEntity.RelatedRoleCodeObjects.Any() && userRoles != null && relationEntity.RelatedRoleCodeObjects.Any(x => userRoles.Contains(x)))
             {
                 return true;
             }
